@@ -1,0 +1,9 @@
+using AppKit;
+using Foundation;
+
+namespace Pha_Mac {
+    public partial class EditGateway : NSWindow {
+        void ReleaseDesignerOutlets () {
+        }
+    }
+}
