@@ -425,7 +425,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                     // relative paths.
                     if (PathAccumulator.Length > 0)
                         PathAccumulator += "\\";
-                    PathAccumulator += FileInfo.Directory.Name;
+                    PathAccumulator += new System.IO.DirectoryInfo(Name).Name;
                     var entries = System.IO.Directory.EnumerateFileSystemEntries(Name);
                     foreach (var entry in entries)
                         CollectFilesImpl(entry, PathAccumulator, FileDescriptors, ref Index);
