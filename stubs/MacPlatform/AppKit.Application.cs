@@ -69,7 +69,7 @@ namespace AppKit
 	{
 		internal NSApplication() { }
 
-		internal NSApplicationDelegate Delegate { get; set; }
+		public NSApplicationDelegate Delegate { get; internal set; }
 
 		public static NSApplication SharedApplication => Loop.State.App;
 
@@ -125,6 +125,18 @@ namespace AppKit
 			pendingFrame = null;
 		}
 
+		// Off screen and detached, as at the end of a run of Main.
+		internal void Reset()
+		{
+			Visible = false;
+			Number = 0;
+			AttachedSheet = null;
+			SheetParent = null;
+			sheetHandler = null;
+			pendingSheets.Clear();
+			FirstResponder = null;
+		}
+
 		internal void AddView(NSView view)
 		{
 			view.Window = this;
@@ -170,6 +182,9 @@ namespace AppKit
 			WillClose?.Invoke(this, EventArgs.Empty);
 			Objc.Send(Delegate, "windowWillClose:", new NSNotification("NSWindowWillCloseNotification", this));
 			Loop.Hide(this);
+			var app = NSApplication.SharedApplication;
+			if (Loop.State.Order.Count == 0 && app.Delegate != null && app.Delegate.ApplicationShouldTerminateAfterLastWindowClosed(app))
+				app.Terminate(this);
 		}
 
 		public NSWindow SheetParent { get; private set; }

@@ -105,6 +105,8 @@ namespace MacPlatform
 			}
 			finally
 			{
+				foreach (var w in state.Windows)
+					w.Reset();
 				lock (gate)
 				{
 					state.Terminating = true;
@@ -324,7 +326,7 @@ namespace MacPlatform
 		internal static void Show(NSWindow w, bool makeKey)
 		{
 			var st = State;
-			if (w.Number == 0)
+			if (!st.Windows.Contains(w))
 			{
 				st.Windows.Add(w);
 				w.Number = st.Windows.Count;
@@ -385,7 +387,7 @@ namespace MacPlatform
 			{
 				if (types.TryGetValue(name, out var t))
 					return t;
-				var all = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a =>
+				var all = Assemblies().SelectMany(a =>
 				{
 					try { return a.GetTypes(); }
 					catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); }
@@ -396,6 +398,30 @@ namespace MacPlatform
 				if (t != null)
 					types[name] = t;
 				return t;
+			}
+		}
+
+		// The loaded assemblies and, transitively, the ones they reference (not yet loaded until used).
+		static IEnumerable<Assembly> Assemblies()
+		{
+			var seen = new HashSet<string>();
+			var queue = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic));
+			while (queue.Count > 0)
+			{
+				var a = queue.Dequeue();
+				if (!seen.Add(a.FullName))
+					continue;
+				yield return a;
+				foreach (var r in a.GetReferencedAssemblies())
+				{
+					if (seen.Contains(r.FullName) || r.Name.StartsWith("System") || r.Name.StartsWith("Microsoft") || r.Name == "netstandard" || r.Name == "mscorlib")
+						continue;
+					Assembly loaded = null;
+					try { loaded = Assembly.Load(r); }
+					catch (Exception) { }
+					if (loaded != null)
+						queue.Enqueue(loaded);
+				}
 			}
 		}
 

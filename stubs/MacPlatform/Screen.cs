@@ -13,7 +13,7 @@ namespace MacPlatform
 {
 	internal static class Screen
 	{
-		internal const string Help = "commands: windows | show [N] | click ID | type ID TEXT | pick ID N | double ID ROW | slide ID VALUE | key ID cmd+[shift+]X | drag DX DY | close [N] | url URL | notify NAME | defaults KEY VALUE | quit";
+		internal const string Help = "commands: windows | show [N] (N becomes key) | click ID | type ID TEXT | pick ID N | double ID ROW | slide ID VALUE | key ID cmd+[shift+]X | drag DX DY | close [N] | url URL | notify NAME | defaults KEY VALUE | quit";
 		static Thread reader;
 
 		internal static void Print(NSWindow w)
@@ -122,7 +122,11 @@ namespace MacPlatform
 					break;
 				case "show":
 					if (a1 != null)
-						Print(Commands.Window(Int(a1)));
+					{
+						var w = Commands.Window(Int(a1));
+						Loop.Show(w, true);
+						Print(w);
+					}
 					else
 						foreach (var w in st.Order)
 							Print(w);
@@ -170,6 +174,11 @@ namespace MacPlatform
 				throw new ArgumentException($"{id} is not a {typeof(T).Name}");
 			if (t.Hidden || (t is NSControl c && !c.Enabled))
 				throw new InvalidOperationException($"{id} is {(t.Hidden ? "hidden" : "disabled")}");
+			var w = t.Window;
+			var modal = Loop.State.Modal.LastOrDefault()?.Window;
+			if (w.AttachedSheet != null || (modal != null && w.Number < modal.Number))
+				throw new InvalidOperationException($"window [{w.Number}] is blocked by a sheet or modal window");
+			Loop.Show(w, true);
 			return t;
 		}
 
@@ -259,7 +268,6 @@ namespace MacPlatform
 			if (mods.HasFlag(NSEventModifierMask.ShiftKeyMask))
 				ch = ch.ToUpperInvariant();
 			var w = v.Window;
-			Loop.Show(w, true);
 			if (v is NSTextField f && w.FirstResponder != f)
 			{
 				w.FirstResponder = f;
