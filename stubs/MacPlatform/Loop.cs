@@ -345,6 +345,9 @@ namespace MacPlatform
 		internal static void Hide(NSWindow w)
 		{
 			var st = State;
+			if (w.Visible)
+				lock (gate)
+					Out.WriteLine($"[{w.Number}] {(w.IsAlert ? "alert" : "window")} closed");
 			w.Visible = false;
 			st.Order.Remove(w);
 			if (st.Key == w)
