@@ -6,7 +6,6 @@ using AppKit;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
-using Pha_Mac.InstallerLogic;
 using Phs;
 using System.Net.Http;
 using Proxy.Mono.Mac.InstallerLogic;
@@ -47,7 +46,7 @@ namespace Pha_Mac
             get
             {
                 if (instanceLogger == null)
-                    instanceLogger = new InstanceLogger(Proxy.Debug.Log, this);
+                    instanceLogger = new InstanceLogger(Proxy.Debug.Log.Logger, this);
                 return instanceLogger;
             }
         }

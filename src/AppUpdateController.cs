@@ -9,11 +9,8 @@ using AppKit;
 using Foundation;
 using ObjCRuntime;
 
-using PlatformInfo;
-
 using Proxy.Mono;
 using Proxy.Mono.Common.Host;
-using Proxy.Mono.Common.Path;
 using Proxy.Mono.Utility.PrxLog;
 
 namespace Pha_Mac {
@@ -64,7 +61,7 @@ namespace Pha_Mac {
 			{
 				if (instanceLogger == null)
 				{
-					instanceLogger = new InstanceLogger(Proxy.Debug.Log, this);
+					instanceLogger = new InstanceLogger(Proxy.Debug.Log.Logger, this);
 				}
 
 				return instanceLogger;

@@ -7,10 +7,7 @@ using Foundation;
 using ObjCRuntime;
 using SystemConfiguration;
 
-using Proxy.Utility;
-using Proxy.Utility.PhSettings;
 using Proxy.Mono.Host.PhSettings;
-using Proxy.Utility.Portal;
 using Proxy.Debug;
 
 namespace Pha_Mac

@@ -5,20 +5,11 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using AppKit;
 using CoreGraphics;
-using Proxy.Rdp.Server;
 using Proxy.Mono.Common.Host;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Host.PhServer;
-using Proxy.Mono.Host.PhHost;
-using Proxy.Mono.Host.PhPHost;
 using Proxy.Mono.Host.Gateway;
-using Proxy.Mono.Transport.Tls;
-using Proxy.Mono.Transport.Tcp;
-using Proxy.Mono.Security.NetSecurity;
 using Proxy.Mono.Utility.PrxCom;
-using Proxy.Mono.Utility.PrxDataObject;
-using Proxy.Mono.Utility.PrxMessageServer;
-using Proxy.Mono.Utility.PrxClipboard;
 using Foundation;
 using Proxy.Mono.Utility.PrxLog;
 using Phs;
@@ -1328,7 +1319,7 @@ namespace Pha_Mac
 		/// Shares the static alert field with ActionDialog2Btn so that Close can end whichever
 		/// alert sheet is showing.
 		/// </summary>
-		public static async void Alert(NSWindow window, string alertStr, NSAlertStyle style)
+		public static async void Alert(NSWindow window, string alertStr, NSAlertStyle style = NSAlertStyle.Warning)
 		{
 			alert = new NSAlert()
 			{
@@ -1347,7 +1338,7 @@ namespace Pha_Mac
 			return ActionDialog2Btn(window, alertStr, "Ok", "Cancel", NSAlertStyle.Warning);
 		}
 
-		public static async Task<bool> ActionDialog2Btn(NSWindow window, string alertStr, string firstButton, string secondButton, NSAlertStyle style)
+		public static async Task<bool> ActionDialog2Btn(NSWindow window, string alertStr, string firstButton, string secondButton, NSAlertStyle style = NSAlertStyle.Warning)
 		{
 			alert = new NSAlert()
 			{

@@ -1,5 +1,4 @@
 using System;
-using Proxy.Common;
 using Proxy.Debug;
 using Proxy.Mono.Host.PhSettings;
 
@@ -77,6 +76,23 @@ namespace Pha_Mac
 					return OSXSnowLeopard;
 				} 
         	}
+        }
+
+        /// <summary>
+        /// Creates the directory when it is missing, then tries to write a file in it.
+        /// </summary>
+        /// <value>True if a file could be written there; never throws.</value>
+        public static bool IsDirectoryWritableNoThrow( string path )
+        {
+            try {
+                System.IO.Directory.CreateDirectory( path );
+                string probe = System.IO.Path.Combine( path, System.IO.Path.GetRandomFileName() );
+                using( System.IO.File.Create( probe, 1, System.IO.FileOptions.DeleteOnClose ) ) {
+                }
+                return true;
+            } catch( Exception ) {
+                return false;
+            }
         }
      }
 }

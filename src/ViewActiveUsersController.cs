@@ -6,14 +6,8 @@ using Foundation;
 using CoreFoundation;
 using ObjCRuntime;
 
-using Proxy.Utility;
-using Proxy.Utility.Co;
-using Proxy.Utility.PhSettings;
-using Proxy.Utility.Portal;
-
 using Proxy.Mono.Host;
 using Proxy.Mono.Host.PhServer;
-using Proxy.Mono.Host.PhUtilities;
 
 namespace Pha_Mac
 {

@@ -8,13 +8,7 @@ using Foundation;
 using CoreFoundation;
 using ObjCRuntime;
 
-using Proxy.Utility;
-using Proxy.Utility.Co;
-using Proxy.Utility.PhSettings;
-using Proxy.Utility.Portal;
-
 using Proxy.Mono.Host.PhSettings;
-using Proxy.Mono.Host.PhUtilities;
 using Proxy.Mono.Utility.PrxCom;
 
 namespace Pha_Mac

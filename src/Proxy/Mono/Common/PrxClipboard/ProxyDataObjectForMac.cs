@@ -891,7 +891,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
         public override InstanceLogger Log {
             get {
                 if (instanceLogger == null) {
-                    instanceLogger = new InstanceLogger(Proxy.Debug.Log, this);
+                    instanceLogger = new InstanceLogger(Proxy.Debug.Log.Logger, this);
                 }
                 return instanceLogger;
             }

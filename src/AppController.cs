@@ -1,0 +1,199 @@
+using System;
+using System.Threading.Tasks;
+using AppKit;
+using Phs;
+using Proxy.Mono.Common.Host;
+using Proxy.Mono.Host.PhServer;
+using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Utility.PrxLog;
+
+namespace Pha_Mac
+{
+    /// <summary>
+    /// The host's controller: start and end (DESIGN.md §3), the services, the host's state for the
+    /// status panel, and the windows that the program opens from code.
+    /// </summary>
+    public class AppController
+    {
+        static AppController instance;
+
+        public static AppController Instance
+        {
+            get { return instance ?? (instance = new AppController()); }
+        }
+
+        InstanceLogger instanceLogger;
+        MainWindowController mainWindowController;
+        HostSettingsController hostSettingsController;
+        ViewActiveUsersController viewActiveUsersController;
+
+        private InstanceLogger Log
+        {
+            get { return instanceLogger ?? (instanceLogger = new InstanceLogger(Proxy.Debug.Log.Logger, this)); }
+        }
+
+        public HostServices Services { get; } = new HostServices();
+
+        public bool SystemIsSuspending { get; set; }
+        public bool ScreenIsAsleep { get; set; }
+        public bool Active { get; set; } = true;
+        public bool Updating { get; set; }
+        public bool IsClosing { get; private set; }
+
+        #region Start and end
+
+        /// <summary>Loads the saved root settings.</summary>
+        public void PreInitializeModuleState()
+        {
+            Settings.Load();
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "PreInitializeModuleState loaded {0}", Settings.SettingsFilePath);
+        }
+
+        public void SetInitialState(HostModuleState state)
+        {
+            HostModuleState.Instance.CopyFrom(state);
+        }
+
+        public void PostInitializeModuleState()
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "PostInitializeModuleState {0}", HostModuleState.Instance);
+        }
+
+        /// <summary>Starts the services, then shows the status panel.</summary>
+        public async Task InitializeHost()
+        {
+            await Services.Start();
+            mainWindowController = new MainWindowController();
+            mainWindowController.Window.MakeKeyAndOrderFront(null);
+            mainWindowController.Window.OrderFrontRegardless();
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "InitializeHost done, services running: {0}", Services.Running);
+        }
+
+        public void DoQuit()
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "DoQuit");
+            NSApplication.SharedApplication.InvokeOnMainThread(() => NSApplication.SharedApplication.Terminate(NSApplication.SharedApplication));
+        }
+
+        /// <summary>Called from WillTerminate: stops the services, closes the status panel and saves the settings.</summary>
+        public void AppClosing()
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "AppClosing");
+            IsClosing = true;
+            // Run off the main thread so that the stop's continuations need not wait for the main loop.
+            Task.Run(() => Services.Stop()).Wait(TimeSpan.FromSeconds(5));
+            mainWindowController?.AppClosing();
+            Settings.Instance.Save();
+        }
+
+        public void ShowAboutDialogModal(bool showCmdLineHelp)
+        {
+            var alert = new NSAlert()
+            {
+                MessageText = string.Format("Host version {0}", PrxConfig.Global.Version),
+                InformativeText = showCmdLineHelp ? ((AppDelegate)NSApplication.SharedApplication.Delegate).GetCmdLineHelp() : "",
+                AlertStyle = NSAlertStyle.Warning
+            };
+            alert.AddButton("OK");
+            alert.RunModal();
+        }
+
+        #endregion
+
+        #region State
+
+        /// <summary>NotConfigured with no gateways, Error when any has an error status, Initializing while any is pending, else Connected.</summary>
+        public HostState State
+        {
+            get
+            {
+                if (Settings.Instance.GatewayConfigs.Count == 0)
+                    return HostState.NotConfigured;
+                bool pending = false;
+                foreach (var gw in Settings.Instance.GatewayConfigs)
+                {
+                    if (gw.LastStatus == Pha.Service.PHA_SERVER_CONNECT_RESULT.ModelsPending)
+                        pending = true;
+                    else if (gw.LastStatus != Pha.Service.PHA_SERVER_CONNECT_RESULT.ModelsSucceeded)
+                        return HostState.Error;
+                }
+                return pending ? HostState.Initializing : HostState.Connected;
+            }
+        }
+
+        public HostSharingState SharingState
+        {
+            get { return ActiveUsers.Instance.Records.Count > 0 ? HostSharingState.isSharing : HostSharingState.notSharing; }
+        }
+
+        /// <summary>Reconnects the gateways so that a changed certificate action takes effect.</summary>
+        public async Task OnCertErrorActionChanged()
+        {
+            await Services.pha.StopAsync();
+            await Services.pha.StartAsync();
+        }
+
+        #endregion
+
+        #region Windows and sessions
+
+        public void ShowPreferences()
+        {
+            if (hostSettingsController == null)
+                hostSettingsController = new HostSettingsController();
+            hostSettingsController.Window.MakeKeyAndOrderFront(null);
+            NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
+        }
+
+        /// <summary>
+        /// Opens the active users window and answers true when this call opened it; with close set,
+        /// only refreshes a window that is open.
+        /// </summary>
+        public bool ShowActiveUsers(bool close = false)
+        {
+            if (viewActiveUsersController != null)
+            {
+                viewActiveUsersController.RefreshUI();
+                if (!close)
+                    viewActiveUsersController.Window.MakeKeyAndOrderFront(null);
+                return false;
+            }
+            if (close)
+                return false;
+            viewActiveUsersController = new ViewActiveUsersController("Active Users");
+            viewActiveUsersController.Window.WillClose += (sender, e) => viewActiveUsersController = null;
+            viewActiveUsersController.Window.MakeKeyAndOrderFront(null);
+            return true;
+        }
+
+        /// <summary>Ends every session.</summary>
+        public void TerminateConnection()
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "TerminateConnection");
+            ActiveUsers.Instance.Clear();
+        }
+
+        /// <summary>Removes the context; a host on demand with no context left quits.</summary>
+        public void StopSharing(string context)
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "StopSharing {0}", context);
+            SettingsContextManager.Instance.RemoveContext(context);
+            if (HostModuleState.Instance.ServerMode == HostServerMode.INITIAL_STATE_FROM_STARTED_BY_URL_PS
+                && SettingsContextManager.Instance.GetAllContexts().Count == 0)
+                DoQuit();
+        }
+
+        /// <summary>Asks the user; answers the 1-based button pressed, 0 when the window was closed.</summary>
+        public static async Task<int> AskUserAsync(string question, string[] buttons)
+        {
+            var ctrl = new AskUserAsyncController("Host", question, NSAlertStyle.Warning, buttons);
+            ctrl.Window.MakeKeyAndOrderFront(null);
+            ctrl.Window.OrderFrontRegardless();
+            ctrl.Window.Level = NSWindowLevel.ModalPanel;
+            NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
+            return await ctrl.GetAnswer();
+        }
+
+        #endregion
+    }
+}
