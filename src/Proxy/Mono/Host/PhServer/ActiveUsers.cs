@@ -47,7 +47,7 @@ namespace Proxy.Mono.Host.PhServer
 	/// </summary>
 	public class ActiveUsers
 	{
-		public static ActiveUsers Instance { get; } = new ActiveUsers();
+		public static ActiveUsers Instance { get; private set; } = new ActiveUsers();
 
 		readonly List<ActiveUserRecord> records = new List<ActiveUserRecord>();
 

@@ -92,7 +92,7 @@ namespace Proxy.Mono.Host.PhSettings
 	{
 		public const string RootContext = "Root";
 
-		public static Settings Instance { get; } = new Settings();
+		public static Settings Instance { get; private set; } = new Settings();
 
 		public static string SettingsFilePath
 		{

@@ -19,7 +19,7 @@ namespace Proxy.Mono.Host.PhSettings
 
 	public class SettingsContextManager
 	{
-		public static SettingsContextManager Instance { get; } = new SettingsContextManager();
+		public static SettingsContextManager Instance { get; private set; } = new SettingsContextManager();
 
 		readonly List<SettingsContext> contexts = new List<SettingsContext>();
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace Proxy.Mono.Utility.PrxLog
 {
     /// <summary>
@@ -54,7 +56,16 @@ namespace Proxy.Mono.Utility.PrxLog
             IPrxLog sink = LogManager.PrxLog;
             if (sink == null || !Passes(level, mask))
                 return;
-            string message = args == null || args.Length == 0 ? fmt : string.Format(fmt, args);
+            string message;
+            try
+            {
+                message = args == null || args.Length == 0 ? fmt : string.Format(fmt, args);
+            }
+            catch (FormatException)
+            {
+                // A line whose arguments don't fit its format is still logged, as written.
+                message = fmt + " [" + string.Join(", ", args) + "]";
+            }
             sink.Write(level, tag, message);
         }
     }

@@ -13,7 +13,7 @@ namespace Proxy.Mono.Utility.PrxLog
         static StreamWriter writer;
         static LogLevel fileLevel;
 
-        /// <summary>The file that Setup opened, null when none is open.</summary>
+        /// <summary>The file that Setup opened last.</summary>
         public static string LogFilePath { get; private set; }
 
         readonly string session;
@@ -48,7 +48,6 @@ namespace Proxy.Mono.Utility.PrxLog
                 writer.WriteLine("{0} log closed", Stamp());
                 writer.Dispose();
                 writer = null;
-                LogFilePath = null;
             }
         }
 

@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Proxy.Mono.Utility.PrxLog;
+using Xunit;
+
+namespace Pha_Mac.Tests
+{
+    /// <summary>Program.SetupLogging and its rules, with HOME in a temporary folder.</summary>
+    public class LoggingTests : IDisposable
+    {
+        readonly AppFixture env = AppFixture.Unlaunched();
+        readonly string tag = Guid.NewGuid().ToString("N");
+
+        void WritePlist(string body)
+        {
+            string dir = Path.Combine(env.Home, "Library/Preferences/com.brisarix");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "hostagent.logging.plist"), body);
+        }
+
+        static string Plist(string level, long flags) =>
+            "<?xml version=\"1.0\" encoding=\"UTF-8\"?><plist version=\"1.0\"><dict><key>LogLevel</key><string>" + level +
+            "</string><key>DebugFlags</key><integer>" + flags + "</integer></dict></plist>";
+
+        static string LogFile() => File.ReadAllText(MacFileLogger.LogFilePath);
+
+        [Theory]
+        [InlineData(null, 0, "")]
+        [InlineData("Info", 1, "error,info-state")]
+        [InlineData("Debug", -1, "error,info-state,info-init,debug-state")]
+        public void PlistSetsLevelAndMask(string level, long flags, string expected)
+        {
+            if (level != null)
+                WritePlist(Plist(level, flags));
+            MainClass.SetupLogging();
+            var log = new InstanceLogger(Proxy.Debug.Log.Logger, this);
+            log.WriteError("{0} error", tag);
+            log.WriteInfo((ulong)Msk.MODULE_STATE, "{0} info-state", tag);
+            log.WriteInfo((ulong)Msk.INITIALIZATION, "{0} info-init", tag);
+            log.WriteDebug((ulong)Msk.MODULE_STATE, "{0} debug-state", tag);
+            MainClass.ShutdownLogging();
+            string text = LogFile();
+            foreach (var line in new[] { "error", "info-state", "info-init", "debug-state" })
+                Assert.Equal(("," + expected + ",").Contains("," + line + ","), text.Contains(tag + " " + line));
+        }
+
+        [Fact]
+        public void DebugNineEndsWithExceptionAfterEmergencyLog()
+        {
+            env.Prepare(new[] { "-debug", "9" });
+            var ex = Assert.Throws<TargetInvocationException>(() => typeof(AppController).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "-debug", "9" } }));
+            Assert.Contains("DebugValue 9", ex.InnerException.Message);
+            string text = LogFile();
+            Assert.Contains("SetupLogging (Emergency) complete", text);
+            Assert.Contains("Main caught exception", text);
+            Assert.Equal(LogLevel.Debug, LogManager.LogLevel);
+            Assert.Equal(ulong.MaxValue, LogManager.DebugFlags);
+        }
+
+        [Fact]
+        public void FailedSetupFallsBackToSyslogAndTrace()
+        {
+            WritePlist("not a property list");
+            var listener = new StringWriter();
+            Trace.Listeners.Add(new TextWriterTraceListener(listener));
+            MainClass.SetupLogging();
+            Trace.Flush();
+            Assert.IsType<SystemDiagnosticsLogger>(LogManager.PrxLog);
+            Assert.Contains("Failed setup logging", listener.ToString());
+        }
+
+        [Theory]
+        [InlineData("new/folder", true)]
+        [InlineData("file/folder", false)]
+        public void LogFolderIsMadeOrFound(string sub, bool writable)
+        {
+            File.WriteAllText(Path.Combine(env.Home, "file"), "");
+            string dir = Path.Combine(env.Home, sub);
+            Assert.Equal(writable, Utilities.IsDirectoryWritableNoThrow(dir));
+            Assert.Equal(writable, Directory.Exists(dir));
+        }
+
+        public void Dispose()
+        {
+            Trace.Listeners.Clear();
+            Trace.Listeners.Add(new DefaultTraceListener());
+            env.Dispose();
+        }
+    }
+}
