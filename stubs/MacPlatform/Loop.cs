@@ -43,7 +43,8 @@ namespace MacPlatform
 
 	internal sealed class LoopContext : SynchronizationContext
 	{
-		public override void Post(SendOrPostCallback d, object state) => Loop.Post(() => d(state));
+		// What escapes posted work (an async void method's exception) is unhandled: Main ends with it.
+		public override void Post(SendOrPostCallback d, object state) => Loop.Post(() => { try { d(state); } catch (Exception e) { Loop.Crash(e); } });
 		public override void Send(SendOrPostCallback d, object state) => Loop.Invoke(() => d(state));
 		public override SynchronizationContext CreateCopy() => this;
 	}
@@ -73,6 +74,19 @@ namespace MacPlatform
 				Out.WriteLine("(macOS stand-in) " + message);
 		}
 
+		static Exception crash;
+
+		internal static void Crash(Exception e)
+		{
+			Report(e);
+			lock (gate)
+			{
+				crash = e;
+				state.Terminating = true;
+				Monitor.PulseAll(gate);
+			}
+		}
+
 		internal static void Report(Exception e)
 		{
 			lock (gate)
@@ -87,6 +101,7 @@ namespace MacPlatform
 				if (MainThread != null)
 					throw new InvalidOperationException("NSApplication.Main is already running");
 				MainThread = Thread.CurrentThread;
+				crash = null;
 				state = new PlatformState();
 				generation++;
 			}
@@ -102,6 +117,8 @@ namespace MacPlatform
 				if (ConsoleInput)
 					Screen.StartReader();
 				RunUntil(() => false);
+				if (crash != null)
+					ExceptionDispatchInfo.Capture(crash).Throw();
 			}
 			finally
 			{
@@ -339,7 +356,11 @@ namespace MacPlatform
 			if (makeKey || st.Key == null)
 				st.Key = w;
 			if (!wasVisible)
+			{
+				// As in an event cycle, the window is updated before it is drawn.
+				Run(w.Update);
 				Screen.Print(w);
+			}
 		}
 
 		internal static void Hide(NSWindow w)

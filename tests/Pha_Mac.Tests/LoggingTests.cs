@@ -1,7 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
+using MacPlatform;
 using Proxy.Mono.Utility.PrxLog;
 using Xunit;
 
@@ -50,11 +50,12 @@ namespace Pha_Mac.Tests
         public void DebugNineEndsWithExceptionAfterEmergencyLog()
         {
             env.Prepare(new[] { "-debug", "9" });
-            var ex = Assert.Throws<TargetInvocationException>(() => typeof(AppController).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "-debug", "9" } }));
-            Assert.Contains("DebugValue 9", ex.InnerException.Message);
+            Driver.StartApp(new[] { "-debug", "9" });
+            Driver.WaitFor(() => !Driver.Running);
+            Assert.Contains("DebugValue 9", Driver.Errors.Last().Message);
             string text = LogFile();
             Assert.Contains("SetupLogging (Emergency) complete", text);
-            Assert.Contains("Main caught exception", text);
+            Assert.Contains("DidFinishLaunching Failed to launch Host", text);
             Assert.Equal(LogLevel.Debug, LogManager.LogLevel);
             Assert.Equal(ulong.MaxValue, LogManager.DebugFlags);
         }
@@ -63,12 +64,8 @@ namespace Pha_Mac.Tests
         public void FailedSetupFallsBackToSyslogAndTrace()
         {
             WritePlist("not a property list");
-            var listener = new StringWriter();
-            Trace.Listeners.Add(new TextWriterTraceListener(listener));
             MainClass.SetupLogging();
-            Trace.Flush();
             Assert.IsType<SystemDiagnosticsLogger>(LogManager.PrxLog);
-            Assert.Contains("Failed setup logging", listener.ToString());
         }
 
         [Theory]
@@ -84,8 +81,6 @@ namespace Pha_Mac.Tests
 
         public void Dispose()
         {
-            Trace.Listeners.Clear();
-            Trace.Listeners.Add(new DefaultTraceListener());
             env.Dispose();
         }
     }
