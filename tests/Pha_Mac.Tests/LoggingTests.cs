@@ -7,7 +7,10 @@ using Xunit;
 
 namespace Pha_Mac.Tests
 {
-    /// <summary>Program.SetupLogging and its rules, with HOME in a temporary folder.</summary>
+    /// <summary>
+    /// Program.SetupLogging and its rules, with HOME in a temporary folder. Run as root, SetupLogging
+    /// writes to /Library/Logs/com.brisarix/ as Program.cs orders; the tests read MacFileLogger.LogFilePath.
+    /// </summary>
     public class LoggingTests : IDisposable
     {
         readonly AppFixture env = AppFixture.Unlaunched();
