@@ -182,6 +182,7 @@ namespace AppKit
 			WillClose?.Invoke(this, EventArgs.Empty);
 			Objc.Send(Delegate, "windowWillClose:", new NSNotification("NSWindowWillCloseNotification", this));
 			Loop.Hide(this);
+			SheetParent?.EndSheet(this);
 			var app = NSApplication.SharedApplication;
 			if (Loop.State.Order.Count == 0 && app.Delegate != null && app.Delegate.ApplicationShouldTerminateAfterLastWindowClosed(app))
 				app.Terminate(this);

@@ -290,8 +290,8 @@ namespace MacPlatform
 		{
 			if (w == null)
 				throw new InvalidOperationException("no window to close");
-			if (w.IsAlert)
-				throw new InvalidOperationException("an alert closes by its buttons");
+			if (w.IsAlert || w.SheetParent != null)
+				throw new InvalidOperationException($"{(w.IsAlert ? "an alert" : "a sheet")} closes by its buttons");
 			w.Close();
 		}
 
