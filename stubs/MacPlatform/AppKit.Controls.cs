@@ -293,7 +293,10 @@ namespace AppKit
 
 		internal NSTableView() { }
 
-		public INSTableViewDataSource DataSource { internal get; set; }
+		INSTableViewDataSource dataSource;
+
+		// Like AppKit, a table shows its data source's rows as soon as it has one.
+		public INSTableViewDataSource DataSource { internal get => dataSource; set { dataSource = value; ReloadData(); } }
 
 		public INSTableViewDelegate Delegate { internal get; set; }
 
