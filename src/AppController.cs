@@ -37,7 +37,30 @@ namespace Pha_Mac
         public bool SystemIsSuspending { get; set; }
         public bool ScreenIsAsleep { get; set; }
         public bool Active { get; set; } = true;
-        public bool Updating { get; set; }
+        bool updating;
+
+        /// <summary>
+        /// Set by the settings window before it writes a setting. Once the write is done, the running
+        /// services get the change (the host status goes to the gateways again) and the flag clears.
+        /// </summary>
+        public bool Updating
+        {
+            set
+            {
+                if (!value || updating)
+                {
+                    updating = value;
+                    return;
+                }
+                updating = true;
+                NSApplication.SharedApplication.BeginInvokeOnMainThread(async () =>
+                {
+                    updating = false;
+                    if (Services.Running)
+                        await Services.pha.ResendHostStatusToGateways();
+                });
+            }
+        }
         public bool IsClosing { get; private set; }
 
         #region Start and end
@@ -140,7 +163,11 @@ namespace Pha_Mac
         public void ShowPreferences()
         {
             if (hostSettingsController == null)
+            {
                 hostSettingsController = new HostSettingsController();
+                // The controller follows the settings only while its window is open: a new one opens next time.
+                hostSettingsController.Window.WillClose += (sender, e) => hostSettingsController = null;
+            }
             hostSettingsController.Window.MakeKeyAndOrderFront(null);
             NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
         }
