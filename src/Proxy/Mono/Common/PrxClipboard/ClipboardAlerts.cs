@@ -21,7 +21,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                 return;
             var alert = new NSAlert {
                 MessageText = "Some files could not be pasted",
-                InformativeText = text_.ToString(),
+                InformativeText = text_.ToString().TrimEnd(),
                 AlertStyle = NSAlertStyle.Warning
             };
             alert.AddButton("OK");

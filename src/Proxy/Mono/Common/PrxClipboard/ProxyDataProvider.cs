@@ -34,8 +34,5 @@ namespace Proxy.Mono.Common.PrxClipboard {
                 }
             }
         }
-
-        public void FinishedWithDataProvider(NSPasteboard pasteboard) {
-        }
     }
 }
