@@ -430,6 +430,18 @@ namespace MacPlatform
 		{
 			var seen = new HashSet<string>();
 			var queue = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic));
+			if (types.Count == 0)
+				// First lookup: also the libraries beside the executable that nothing has loaded yet.
+				foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+				{
+					try
+					{
+						var n = AssemblyName.GetAssemblyName(f);
+						if (!n.Name.StartsWith("System") && !n.Name.StartsWith("Microsoft") && !n.Name.StartsWith("xunit") && !n.Name.StartsWith("testhost"))
+							queue.Enqueue(Assembly.Load(n));
+					}
+					catch (Exception) { }
+				}
 			while (queue.Count > 0)
 			{
 				var a = queue.Dequeue();
