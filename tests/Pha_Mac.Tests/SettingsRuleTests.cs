@@ -103,6 +103,7 @@ namespace Pha_Mac.Tests
 			var g = new GatewayConfig();
 			S.AddGatewayConfig(g, -1);
 			S.AddGatewayConfig(new GatewayConfig(), 0);
+			Assert.Equal(new[] { false, true }, S.GatewayConfigs.Select(c => c.IsDuplicate));
 			S.GatewayConfigs.MoveDown(0);
 			S.DeleteGatewayConfig(g);
 			Assert.Equal(new[] { SettingsEvents.seExtensionTagsAsString }.Concat(Enumerable.Repeat(SettingsEvents.seGatewayConfigs, 4)).Select(e => (int)e), events);

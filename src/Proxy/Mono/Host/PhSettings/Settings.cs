@@ -176,6 +176,8 @@ namespace Proxy.Mono.Host.PhSettings
 			string json = File.Exists(SettingsFilePath) ? File.ReadAllText(SettingsFilePath) : null;
 			var doc = SettingsDocument.Parse(json);
 			// An unreadable file is not overwritten until the next change.
+			if (doc == null && json != null)
+				Proxy.Debug.Log.WriteError("Settings.Load: {0} is not a settings document, the defaults are used", SettingsFilePath);
 			Instance.Apply(doc ?? new SettingsDocument(), doc != null || json == null);
 		}
 
