@@ -4,11 +4,11 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using Proxy.Mono.Utility.PrxCom;
 
 namespace Phs
 {
@@ -21,7 +21,7 @@ namespace Phs
 	{
 		protected readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-		public X509Certificate Certificate { get; protected set; }
+		public ProxyCertificate Certificate { get; protected set; }
 		public SslPolicyErrors CertificateErrors { get; protected set; }
 
 		public static async Task<GatewayLink> OpenAsync(string protocol, string host, IPAddress address, int port, CancellationToken ct)
@@ -59,6 +59,15 @@ namespace Phs
 			{
 				sendLock.Release();
 			}
+		}
+
+		/// <summary>
+		/// Ends the connection politely (a WebSocket close handshake), then disposes it.
+		/// </summary>
+		public virtual Task CloseAsync()
+		{
+			Dispose();
+			return Task.CompletedTask;
 		}
 
 		public abstract void Dispose();
@@ -108,7 +117,7 @@ namespace Phs
 		{
 			socket.Options.RemoteCertificateValidationCallback = (sender, cert, chain, errors) =>
 			{
-				Certificate = cert;
+				Certificate = cert == null ? null : new ProxyCertificate { Name = cert.Subject, Thumbprint = cert.GetCertHashString() };
 				CertificateErrors = errors;
 				return true;
 			};
@@ -137,6 +146,22 @@ namespace Phs
 					return JsonNode.Parse(message.ToArray()).AsObject();
 				}
 			}
+		}
+
+		public override async Task CloseAsync()
+		{
+			try
+			{
+				using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+				{
+					await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token);
+				}
+			}
+			catch (Exception)
+			{
+				// The connection is gone either way.
+			}
+			Dispose();
 		}
 
 		public override void Dispose()

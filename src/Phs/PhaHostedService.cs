@@ -6,7 +6,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -71,7 +70,7 @@ namespace Phs
 			public GatewayLink Link;
 			public string Address;
 			public JsonObject Welcome;
-			public X509Certificate Cert;
+			public ProxyCertificate Cert;
 			public int CertErrors;
 		}
 
@@ -229,7 +228,7 @@ namespace Phs
 			{
 				if (a.HResult == CERT_E_UNTRUSTEDROOT || a.HResult == CERT_E_CN_NO_MATCH)
 				{
-					gc.CertError = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = ToProxyCert(a.Cert), Error = a.CertErrors };
+					gc.CertError = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = a.Cert, Error = a.CertErrors };
 				}
 				gc.LastStatus = a.HResult;
 				gc.IsConnectionActive = false;
@@ -423,11 +422,6 @@ namespace Phs
 			}
 		}
 
-		static ProxyCertificate ToProxyCert(X509Certificate cert)
-		{
-			return cert == null ? null : new ProxyCertificate { Name = cert.Subject, Thumbprint = cert.GetCertHashString() };
-		}
-
 		/// <summary>
 		/// Resolves, connects, applies the certificate rule (control connections only; a test
 		/// takes any certificate and leaves the decision to the user), says hello and waits for
@@ -446,7 +440,7 @@ namespace Phs
 					a.Link = await GatewayLink.OpenAsync(protocol, station, address, port != 0 ? port : StandardPort(protocol), timeout.Token);
 					a.Cert = a.Link.Certificate;
 					a.CertErrors = (int)a.Link.CertificateErrors;
-					if (control && !IsCertificateAccepted(a.CertErrors, stored, ToProxyCert(a.Cert)))
+					if (control && !IsCertificateAccepted(a.CertErrors, stored, a.Cert))
 					{
 						a.HResult = (a.Link.CertificateErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0 ? CERT_E_UNTRUSTEDROOT : CERT_E_CN_NO_MATCH;
 					}
@@ -469,7 +463,7 @@ namespace Phs
 			}
 			if (a.HResult != 0 && a.Link != null)
 			{
-				a.Link.Dispose();
+				await a.Link.CloseAsync();
 				a.Link = null;
 			}
 			return a;
@@ -550,8 +544,11 @@ namespace Phs
 		{
 			var cts = new CancellationTokenSource();
 			Interlocked.Exchange(ref testCts, cts)?.Cancel();
-			var a = await ConnectAsync(protocol, port, station, "Root", false, null, cts.Token);
-			a.Link?.Dispose();
+			var a = await ConnectAsync(protocol, port, station, Settings.RootContext, false, null, cts.Token);
+			if (a.Link != null)
+			{
+				await a.Link.CloseAsync();
+			}
 			Interlocked.CompareExchange(ref testCts, null, cts);
 			if (cts.IsCancellationRequested)
 			{
@@ -560,7 +557,7 @@ namespace Phs
 			ProxyCertError ce = null;
 			if (a.Cert != null)
 			{
-				ce = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = ToProxyCert(a.Cert), Error = a.CertErrors };
+				ce = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = a.Cert, Error = a.CertErrors };
 			}
 			TestGatewayConnectionReport?.Invoke(protocol, port, station, a.HResult, a.HResult == 0 ? "" : HRESULT.GetProxyErrorString(a.HResult), ce);
 		}
@@ -625,7 +622,7 @@ namespace Phs
 			lock (lastProgress)
 			{
 				var keys = context != null ? new List<string> { context }
-					: Settings.Instance.GatewayConfigs.CopyToArray().Select(ContextOf).Concat(lastProgress.Keys).Append("Root").Distinct().ToList();
+					: Settings.Instance.GatewayConfigs.CopyToArray().Select(ContextOf).Concat(lastProgress.Keys).Append(Settings.RootContext).Distinct().ToList();
 				foreach (var key in keys)
 				{
 					lastProgress[key] = msg;
@@ -639,7 +636,7 @@ namespace Phs
 			StatusReportingMessage msg;
 			lock (lastProgress)
 			{
-				lastProgress.TryGetValue(string.IsNullOrEmpty(context) ? "Root" : context, out msg);
+				lastProgress.TryGetValue(SettingsContextManager.IsRoot(context) ? Settings.RootContext : context, out msg);
 			}
 			return Task.FromResult(msg);
 		}
