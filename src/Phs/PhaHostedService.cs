@@ -31,14 +31,6 @@ namespace Phs
 		/// <summary>The port a WSS gateway listens on when its Port is 0.</summary>
 		public const int StandardWssPort = 443;
 
-		// Status codes of the link (HRESULTs; the socket errors come as HRESULT_FROM_WIN32).
-		public const int E_ABORT = unchecked((int)0x80004004);
-		public const int ERROR_INVALID_DATA = unchecked((int)0x8007000D);
-		public const int ERROR_TIMEOUT = unchecked((int)0x800705B4);
-		public const int WSAECONNRESET = unchecked((int)0x80072746);
-		public const int CERT_E_UNTRUSTEDROOT = unchecked((int)0x800B0109);
-		public const int CERT_E_CN_NO_MATCH = unchecked((int)0x800B010F);
-
 		public delegate void OnTestGatewayConnectionReport(string protocol, int port, string station, int hResult, string message, ProxyCertError ce);
 
 		public event OnTestGatewayConnectionReport TestGatewayConnectionReport;
@@ -226,7 +218,7 @@ namespace Phs
 			}
 			if (a.HResult != 0)
 			{
-				if (a.HResult == CERT_E_UNTRUSTEDROOT || a.HResult == CERT_E_CN_NO_MATCH)
+				if (a.HResult == HRESULT.CERT_E_UNTRUSTEDROOT || a.HResult == HRESULT.CERT_E_CN_NO_MATCH)
 				{
 					gc.CertError = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = a.Cert, Error = a.CertErrors };
 				}
@@ -271,7 +263,7 @@ namespace Phs
 					JsonObject m = await c.Link.ReceiveAsync(ct);
 					if (m == null)
 					{
-						return WSAECONNRESET;
+						return HRESULT.WSAECONNRESET;
 					}
 					string user = (string)m["user"];
 					switch ((string)m["type"])
@@ -442,7 +434,7 @@ namespace Phs
 					a.CertErrors = (int)a.Link.CertificateErrors;
 					if (control && !IsCertificateAccepted(a.CertErrors, stored, a.Cert))
 					{
-						a.HResult = (a.Link.CertificateErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0 ? CERT_E_UNTRUSTEDROOT : CERT_E_CN_NO_MATCH;
+						a.HResult = (a.Link.CertificateErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0 ? HRESULT.CERT_E_UNTRUSTEDROOT : HRESULT.CERT_E_CN_NO_MATCH;
 					}
 					else
 					{
@@ -453,12 +445,12 @@ namespace Phs
 							m = await a.Link.ReceiveAsync(timeout.Token);
 						} while (m != null && (string)m["type"] != "welcome");
 						a.Welcome = m;
-						a.HResult = m == null ? WSAECONNRESET : 0;
+						a.HResult = m == null ? HRESULT.WSAECONNRESET : 0;
 					}
 				}
 				catch (Exception e)
 				{
-					a.HResult = ct.IsCancellationRequested ? E_ABORT : timeout.IsCancellationRequested ? ERROR_TIMEOUT : HResultOf(e);
+					a.HResult = ct.IsCancellationRequested ? HRESULT.E_ABORT : timeout.IsCancellationRequested ? HRESULT.ERROR_TIMEOUT : HResultOf(e);
 				}
 			}
 			if (a.HResult != 0 && a.Link != null)
@@ -518,16 +510,16 @@ namespace Phs
 				}
 				if (x is TimeoutException)
 				{
-					return ERROR_TIMEOUT;
+					return HRESULT.ERROR_TIMEOUT;
 				}
 			}
 			if (e is System.Text.Json.JsonException || e is InvalidOperationException || e is AuthenticationException)
 			{
-				return ERROR_INVALID_DATA;
+				return HRESULT.ERROR_INVALID_DATA;
 			}
 			if (e is WebSocketException || e is System.IO.IOException)
 			{
-				return WSAECONNRESET;
+				return HRESULT.WSAECONNRESET;
 			}
 			return HRESULT.E_FAIL;
 		}
@@ -559,7 +551,7 @@ namespace Phs
 			{
 				ce = new ProxyCertError { Action = CertErrorAction.rejectErrors, Cert = a.Cert, Error = a.CertErrors };
 			}
-			TestGatewayConnectionReport?.Invoke(protocol, port, station, a.HResult, a.HResult == 0 ? "" : HRESULT.GetProxyErrorString(a.HResult), ce);
+			TestGatewayConnectionReport?.Invoke(protocol, port, station, a.HResult, a.HResult == 0 ? "" : HRESULT.GetProxyErrorString(a.HResult).TrimEnd('.'), ce);
 		}
 
 		public Task CancelTestGateway()

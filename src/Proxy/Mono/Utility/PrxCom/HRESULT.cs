@@ -9,6 +9,18 @@ namespace Proxy.Mono.Utility.PrxCom
         public const int E_INVALIDARG = unchecked((int)0x80070057);
         public const int E_FILE_NOT_FOUND = unchecked((int)0x80070002);
         public const int E_OUTOFMEMORY = unchecked((int)0x8007000E);
+        // The gateway link's codes (socket errors are HRESULT_FROM_WIN32 of the WSA code).
+        public const int E_ABORT = unchecked((int)0x80004004);
+        public const int ERROR_INVALID_DATA = unchecked((int)0x8007000D);
+        public const int ERROR_TIMEOUT = unchecked((int)0x800705B4);
+        public const int WSAECONNRESET = unchecked((int)0x80072746);
+        public const int WSAENETUNREACH = unchecked((int)0x80072743);
+        public const int WSAETIMEDOUT = unchecked((int)0x8007274C);
+        public const int WSAECONNREFUSED = unchecked((int)0x8007274D);
+        public const int WSAEHOSTUNREACH = unchecked((int)0x80072751);
+        public const int WSAHOST_NOT_FOUND = unchecked((int)0x80072AF9);
+        public const int CERT_E_UNTRUSTEDROOT = unchecked((int)0x800B0109);
+        public const int CERT_E_CN_NO_MATCH = unchecked((int)0x800B010F);
 
         /// <summary>Messages by code; codes not listed read as their hex value.</summary>
         static readonly Dictionary<int, string> messages = new Dictionary<int, string>
@@ -18,6 +30,17 @@ namespace Proxy.Mono.Utility.PrxCom
             { E_INVALIDARG, "One or more arguments are not valid." },
             { E_FILE_NOT_FOUND, "The system cannot find the file specified." },
             { E_OUTOFMEMORY, "Not enough memory resources are available to complete this operation." },
+            { E_ABORT, "Operation aborted." },
+            { ERROR_INVALID_DATA, "The data is invalid." },
+            { ERROR_TIMEOUT, "This operation returned because the timeout period expired." },
+            { WSAECONNRESET, "An existing connection was forcibly closed by the remote host." },
+            { WSAENETUNREACH, "A socket operation was attempted to an unreachable network." },
+            { WSAETIMEDOUT, "A connection attempt failed because the connected party did not properly respond after a period of time." },
+            { WSAECONNREFUSED, "No connection could be made because the target machine actively refused it." },
+            { WSAEHOSTUNREACH, "A socket operation was attempted to an unreachable host." },
+            { WSAHOST_NOT_FOUND, "No such host is known." },
+            { CERT_E_UNTRUSTEDROOT, "A certificate chain processed, but terminated in a root certificate which is not trusted by the trust provider." },
+            { CERT_E_CN_NO_MATCH, "The certificate's CN name does not match the passed value." },
         };
 
         public static bool FAILED(int hr)
