@@ -54,7 +54,7 @@ namespace Pha_Mac.Tests
 			return gw;
 		}
 
-		static int FreePort()
+		internal static int FreePort()
 		{
 			var l = new TcpListener(IPAddress.Loopback, 0);
 			l.Start();
