@@ -115,6 +115,7 @@ namespace Phs
 
 		protected override async Task ConnectAsync(string host, IPAddress address, int port, CancellationToken ct)
 		{
+			socket.Options.Proxy = null;
 			socket.Options.RemoteCertificateValidationCallback = (sender, cert, chain, errors) =>
 			{
 				Certificate = cert == null ? null : new ProxyCertificate { Name = cert.Subject, Thumbprint = cert.GetCertHashString() };

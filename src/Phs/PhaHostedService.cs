@@ -10,6 +10,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Phd;
+using Proxy.Debug;
 using Proxy.Mono.Host.Gateway;
 using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.PhSettings;
@@ -190,7 +191,14 @@ namespace Phs
 			var ct = c.Cts.Token;
 			while (!ct.IsCancellationRequested)
 			{
-				await AttemptAsync(c, ct);
+				try
+				{
+					await AttemptAsync(c, ct);
+				}
+				catch (Exception e)
+				{
+					Log.WriteException(e);
+				}
 				try
 				{
 					await Task.Delay(RetryInterval, ct);
@@ -216,6 +224,7 @@ namespace Phs
 			{
 				gc.Address = a.Address;
 			}
+			Log.WriteInfo("Gateway {0} {1}:{2}: status 0x{3:x8}", gc.Protocol, gc.StationSpecifier, gc.Port, a.HResult);
 			if (a.HResult != 0)
 			{
 				if (a.HResult == HRESULT.CERT_E_UNTRUSTEDROOT || a.HResult == HRESULT.CERT_E_CN_NO_MATCH)
@@ -294,9 +303,18 @@ namespace Phs
 		async void OnConnectRequest(Connection c, string user, string address, bool control)
 		{
 			var handler = ConnectRequested;
-			bool granted = handler != null
-				? await handler(c.Config, user, address, control)
-				: Settings.Instance.Permission == (int)PermitState.ptNone;
+			bool granted = false;
+			try
+			{
+				granted = handler != null
+					? await handler(c.Config, user, address, control)
+					: Settings.Instance.Permission == (int)PermitState.ptNone;
+			}
+			catch (Exception e)
+			{
+				Log.WriteException(e);
+			}
+			Log.WriteInfo("Gateway {0} asks to let {1} ({2}) in: {3}", c.Config.StationSpecifier, user, address, granted);
 			if (granted)
 			{
 				lock (c.Users)
