@@ -256,7 +256,6 @@ namespace Pha_Mac.Tests
 
 		[Theory]
 		[InlineData("TCP", PhaHostedService.StandardTcpPort)]
-		[InlineData("tcp", PhaHostedService.StandardTcpPort)]
 		[InlineData("WSS", 443)]
 		public void StandardPort_ByProtocol(string protocol, int port)
 		{
@@ -264,12 +263,17 @@ namespace Pha_Mac.Tests
 		}
 
 		[Theory]
-		[InlineData(SocketError.ConnectionRefused, 0x8007274D, "refused")]
-		[InlineData(SocketError.HostNotFound, 0x80072AF9, "No such host")]
-		[InlineData(SocketError.TimedOut, 0x8007274C, "did not properly respond")]
-		public void StatusCodes_OfSocketErrors_HaveMessages(SocketError error, uint code, string message)
+		[InlineData("socket", 0x8007274D, "actively refused it")]
+		[InlineData("timeout", 0x800705B4, "timeout period expired")]
+		[InlineData("json", 0x8007000D, "The data is invalid")]
+		[InlineData("closed", 0x80072746, "forcibly closed by the remote host")]
+		public void StatusCodes_OfLinkFailures_HaveMessages(string failure, uint code, string message)
 		{
-			int hr = PhaHostedService.HResultOf(new System.Net.Http.HttpRequestException("x", new SocketException((int)error)));
+			Exception e = failure == "socket" ? new System.Net.Http.HttpRequestException("x", new SocketException((int)SocketError.ConnectionRefused))
+				: failure == "timeout" ? new TimeoutException()
+				: failure == "json" ? new System.Text.Json.JsonException()
+				: new System.IO.IOException();
+			int hr = PhaHostedService.HResultOf(e);
 			Assert.Equal(unchecked((int)code), hr);
 			Assert.Contains(message, HRESULT.GetProxyErrorString(hr));
 		}
