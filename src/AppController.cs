@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using AppKit;
 using Phs;
@@ -193,17 +195,23 @@ namespace Pha_Mac
             return true;
         }
 
-        /// <summary>Ends every session.</summary>
+        /// <summary>Ends every session and tells the gateways.</summary>
         public void TerminateConnection()
         {
             Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "TerminateConnection");
-            ActiveUsers.Instance.Clear();
+            foreach (var record in ActiveUsers.Instance.Records)
+                _ = EndSession(record);
         }
 
-        /// <summary>Removes the context; a host on demand with no context left quits.</summary>
-        public void StopSharing(string context)
+        /// <summary>
+        /// Ends the context's sessions, then removes the context, which closes its gateway
+        /// connections; a host on demand with no context left quits.
+        /// </summary>
+        public async void StopSharing(string context)
         {
             Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "StopSharing {0}", context);
+            foreach (var record in SessionsOf(gc => gc.SettingsContext == context))
+                await EndSession(record);
             SettingsContextManager.Instance.RemoveContext(context);
             if (HostModuleState.Instance.ServerMode == HostServerMode.INITIAL_STATE_FROM_STARTED_BY_URL_PS
                 && SettingsContextManager.Instance.GetAllContexts().Count == 0)
@@ -219,6 +227,115 @@ namespace Pha_Mac
             ctrl.Window.Level = NSWindowLevel.ModalPanel;
             NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
             return await ctrl.GetAnswer();
+        }
+
+        #endregion
+
+        #region Gateway requests and sessions
+
+        /// <summary>The gateway of each session.</summary>
+        readonly Dictionary<ActiveUserRecord, GatewayConfig> sessions = new Dictionary<ActiveUserRecord, GatewayConfig>();
+        /// <summary>The permission prompt open for a gateway.</summary>
+        readonly Dictionary<GatewayConfig, PermissionPrompt> prompts = new Dictionary<GatewayConfig, PermissionPrompt>();
+
+        class PermissionPrompt
+        {
+            public PermissionToConnectController Controller;
+            public Task Closed;
+            public readonly List<string> Users = new List<string>();
+        }
+
+        // The service raises its events on the main thread.
+        AppController()
+        {
+            Services.pha.ConnectRequested += OnConnectRequested;
+            Services.pha.DisconnectReceived += OnDisconnectReceived;
+        }
+
+        /// <summary>
+        /// A gateway asks to let a user in: ptNone lets the user in, else the permission prompt
+        /// decides. A user let in becomes an active user, shown in the active users window.
+        /// </summary>
+        async Task<bool> OnConnectRequested(GatewayConfig gc, string user, string address, bool control)
+        {
+            Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "Gateway {0} asks to let {1} in from {2}, control {3}", gc.Name, user, address, control);
+            if (Settings.Instance.Permission != (int)PermitState.ptNone && !await AskPermissionToConnect(gc, user))
+                return false;
+            var record = new ActiveUserRecord
+            {
+                AuthenticatedName = user,
+                Address = address,
+                Gateway = gc.Name,
+                ActiveServices = control ? HaServiceType.msRCONTROL_CONNECT : HaServiceType.msNONE
+            };
+            sessions[record] = gc;
+            ActiveUsers.Instance.Add(record);
+            ShowActiveUsers();
+            return true;
+        }
+
+        /// <summary>
+        /// Shows the permission prompt for the gateway, or adds the user to the one open for it,
+        /// and answers when it closes; a user whose request the gateway withdrew meanwhile is not
+        /// let in.
+        /// </summary>
+        async Task<bool> AskPermissionToConnect(GatewayConfig gc, string user)
+        {
+            PermissionPrompt prompt;
+            bool open = !prompts.TryGetValue(gc, out prompt);
+            if (open)
+            {
+                int permission = Settings.Instance.Permission;
+                int time = permission == (int)PermitState.ptGranted ? Settings.Instance.GrantTime : Settings.Instance.RequestTime;
+                var closed = new TaskCompletionSource<bool>();
+                prompt = new PermissionPrompt { Controller = new PermissionToConnectController(permission, time, gc.Name), Closed = closed.Task };
+                prompts[gc] = prompt;
+                prompt.Controller.Window.WillClose += (sender, e) =>
+                {
+                    prompts.Remove(gc);
+                    closed.TrySetResult(true);
+                };
+            }
+            prompt.Users.Add(user);
+            prompt.Controller.AddUserToMessage(user);
+            if (open)
+                ShowInFront(prompt.Controller.Window);
+            await prompt.Closed;
+            return prompt.Controller.Granted && prompt.Users.Contains(user);
+        }
+
+        static void ShowInFront(NSWindow window)
+        {
+            window.MakeKeyAndOrderFront(null);
+            window.OrderFrontRegardless();
+            window.Level = NSWindowLevel.ModalPanel;
+            NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
+        }
+
+        /// <summary>A gateway ended a user's session, or withdrew the request.</summary>
+        void OnDisconnectReceived(GatewayConfig gc, string user)
+        {
+            PermissionPrompt prompt;
+            if (prompts.TryGetValue(gc, out prompt) && prompt.Users.Remove(user))
+                prompt.Controller.RemoveUserFromMessage(user);
+            foreach (var record in SessionsOf(g => g == gc).Where(r => r.AuthenticatedName == user))
+            {
+                sessions.Remove(record);
+                ActiveUsers.Instance.Remove(record);
+            }
+        }
+
+        /// <summary>Removes the session and tells the gateways that it ends.</summary>
+        async Task EndSession(ActiveUserRecord record)
+        {
+            sessions.Remove(record);
+            ActiveUsers.Instance.Remove(record);
+            await Services.pha.SendDisconnect(record.AuthenticatedName);
+        }
+
+        List<ActiveUserRecord> SessionsOf(Func<GatewayConfig, bool> gateway)
+        {
+            return sessions.Where(s => gateway(s.Value)).Select(s => s.Key).ToList();
         }
 
         #endregion
