@@ -261,6 +261,9 @@ namespace Pha_Mac
             Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "Gateway {0} asks to let {1} in from {2}, control {3}", gc.Name, user, address, control);
             if (Settings.Instance.Permission != (int)PermitState.ptNone && !await AskPermissionToConnect(gc, user))
                 return false;
+            // The connection may have ended while the prompt was open.
+            if (!gc.IsConnectionActive)
+                return false;
             var record = new ActiveUserRecord
             {
                 AuthenticatedName = user,

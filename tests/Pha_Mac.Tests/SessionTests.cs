@@ -46,7 +46,7 @@ namespace Pha_Mac.Tests
 			File.WriteAllText(Path.Combine(dir, "hostagent.settings.json"), string.Format(
 				"{{\"Permission\":{0},\"RequestTime\":{1},\"GrantTime\":{1}{2}}}", permission, time, args.Length == 0 ? "," + Gateways : ""));
 			app = AppFixture.Launch(home, args);
-			Driver.WaitFor(() => gw.Hosts.Count == 1 && gw.Hosts[0].Hello != null, 10000);
+			Driver.WaitFor(() => gw.Hosts.Count == 1 && Settings.Instance.GatewayConfigs.Any(g => g.IsConnectionActive), 10000);
 		}
 
 		string Gateways => "\"Gateways\":[{\"StationSpecifier\":\"127.0.0.1\",\"Protocol\":\"TCP\",\"Port\":" + gw.TcpPort + "}]";
@@ -167,8 +167,7 @@ namespace Pha_Mac.Tests
 			WaitSaid(Answer("alice", true));
 
 			Driver.Notify("NSWorkspaceWillSleepNotification");
-			Driver.WaitFor(() => gw.Hosts.Count == 0);
-			Assert.Empty(ActiveUsers.Instance.Records);
+			Driver.WaitFor(() => gw.Hosts.Count == 0 && ActiveUsers.Instance.Records.Count == 0);
 			Driver.Notify("NSWorkspaceDidWakeNotification");
 			Driver.WaitFor(() => gw.Hosts.Count == 1 && gw.Hosts[0].Number == 2, 10000);
 
