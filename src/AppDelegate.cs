@@ -386,6 +386,8 @@ namespace Pha_Mac
                 NSApplication.SharedApplication.StopModal ();
             };
             NSApplication.SharedApplication.RunModalForWindow (ctrlAppUpdate.Window);
+            if (ctrlAppUpdate.CloseApp)
+                AppController.Instance.DoQuit ();
 		}
 
         public static void LoadJson(string file, out string json)
