@@ -221,11 +221,16 @@ namespace Pha_Mac
         /// <summary>Asks the user; answers the 1-based button pressed, 0 when the window was closed.</summary>
         public static async Task<int> AskUserAsync(string question, string[] buttons)
         {
-            var ctrl = new AskUserAsyncController("Host", question, NSAlertStyle.Warning, buttons);
-            ctrl.Window.MakeKeyAndOrderFront(null);
-            ctrl.Window.OrderFrontRegardless();
-            ctrl.Window.Level = NSWindowLevel.ModalPanel;
-            NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
+            // Callers may be on the thread pool (the MDM reload downloads there); windows live on the main thread.
+            AskUserAsyncController ctrl = null;
+            NSApplication.SharedApplication.InvokeOnMainThread(() =>
+            {
+                ctrl = new AskUserAsyncController("Host", question, NSAlertStyle.Warning, buttons);
+                ctrl.Window.MakeKeyAndOrderFront(null);
+                ctrl.Window.OrderFrontRegardless();
+                ctrl.Window.Level = NSWindowLevel.ModalPanel;
+                NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
+            });
             return await ctrl.GetAnswer();
         }
 

@@ -459,6 +459,9 @@ namespace Pha_Mac
 						return false;
 					}
 				}
+				// The internal URL wins when both answer, also when the external one answered first.
+				if (internalURLTask != null)
+					await Task.WhenAny(internalURLTask);
 				string returnResult;
 				if (internalURLTask != null && internalURLTask.IsCompleted && !internalURLTask.IsFaulted) {
 					returnResult = internalURLTask.Result;
