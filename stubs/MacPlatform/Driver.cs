@@ -55,7 +55,8 @@ namespace MacPlatform
 			main = new Thread(() =>
 			{
 				try { NSApplication.Main(args); }
-				catch (Exception e) { error = e; }
+				// A failure after the launch (e.g. an async void's) is in Errors, not thrown here.
+				catch (Exception e) { if (!launched.IsSet) error = e; }
 				finally { launched.Set(); }
 			}) { Name = "main", IsBackground = true };
 			main.Start();
