@@ -112,6 +112,9 @@ namespace MacPlatform
 				var app = state.App;
 				Nib.LoadMain(NSBundle.MainBundle.InfoDictionary["NSMainNibFile"]?.ToString() ?? "MainMenu", app);
 				app.Delegate?.WillFinishLaunching(new NSNotification("NSApplicationWillFinishLaunchingNotification", app));
+				// Opened for a URL: macOS sends its GetURL event between the two launch calls.
+				if (Environment.GetEnvironmentVariable("MACOS_OPEN_URL") is string url && url.Length > 0)
+					state.AppleEvents.SendGetUrl(url);
 				app.Delegate?.DidFinishLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app));
 				Launched?.Invoke();
 				if (ConsoleInput)

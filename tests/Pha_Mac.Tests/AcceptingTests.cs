@@ -138,14 +138,21 @@ namespace Pha_Mac.Tests
         }
 
         [Theory]
-        [InlineData("hod={0}&context=persist", "Url")]
-        [InlineData("", "missing activation URI")]
-        [InlineData("wc=x&context=persist", "missing hod=url or hodsettings=blob")]
-        public void UrlEventLoadsSettingsOrAlerts(string query, string expect)
+        [InlineData("hod={0}&context=persist", "Url", false)]
+        [InlineData("hod={0}&context=persist", "Url", true)]
+        [InlineData("", "missing activation URI", false)]
+        [InlineData("wc=x&context=persist", "missing hod=url or hodsettings=blob", false)]
+        public void UrlEventLoadsSettingsOrAlerts(string query, string expect, bool atLaunch)
         {
             using var web = new LoopbackWeb();
+            string url = "proxyremotehost://?" + string.Format(query, Uri.EscapeDataString(web.Doc("s.json", "Url")));
+            Environment.SetEnvironmentVariable("MACOS_OPEN_URL", atLaunch ? url : null);
             using var app = AppFixture.Launch();
-            Driver.Url("proxyremotehost://?" + string.Format(query, Uri.EscapeDataString(web.Doc("s.json", "Url"))));
+            Environment.SetEnvironmentVariable("MACOS_OPEN_URL", null);
+            if (!atLaunch)
+                Driver.Url(url);
+            else
+                Assert.Contains("ProcessURL: AppController Services not running, caching state.", app.LogText);
             if (expect == "Url")
                 WaitRoot("Url");
             else
