@@ -14,8 +14,12 @@ using Xunit;
 namespace Pha_Mac.Tests
 {
     /// <summary>The ways in of settings (issue 6): command line, proxyremotehost: URLs, MDM defaults.</summary>
-    public class AcceptingTests
+    public class AcceptingTests : IDisposable
     {
+        readonly string home = AppFixture.NewHome();
+
+        public void Dispose() => Directory.Delete(home, true);
+
         static string Shown() => string.Join("\n", Driver.Windows.Select(Driver.Render));
 
         static void WaitShown(string text, int ms = 10000) => Driver.WaitFor(() => Shown().Contains(text), ms);
@@ -37,14 +41,13 @@ namespace Pha_Mac.Tests
         public void SettingsFromFileBlobOrWebServerLoadIntoRoot(string way)
         {
             using var web = new LoopbackWeb();
-            string home = AppFixture.NewHome(), file = Path.Combine(home, "settings.json");
+            string file = Path.Combine(home, "settings.json");
             File.WriteAllText(file, "// host settings\n{\n  // the name\n  \"StationName\": \"Doc\"\n}\n");
             string value = way == "-file" ? file : way == "-hod" ? web.Doc("s.json", "Doc")
                 : Convert.ToBase64String(Encoding.UTF8.GetBytes("{ \"StationName\": \"Doc\" }"));
             using (var app = AppFixture.Launch(home, way, value, "-context", "persist"))
                 WaitRoot("Doc");
             Assert.Contains("\"Doc\"", File.ReadAllText(Path.Combine(home, "Library/Preferences/com.brisarix/hostagent.settings.json")));
-            Directory.Delete(home, true);
         }
 
         [Theory]
@@ -114,7 +117,7 @@ namespace Pha_Mac.Tests
         {
             using var web = new LoopbackWeb { SlowMs = how == "cancel" ? 30 : 0 };
             web.Files["HostUpdate.dmg"] = new byte[300000];
-            string home = AppFixture.NewHome(), update = Path.Combine(home, "Documents", "Downloads", "HostUpdate.dmg");
+            string update = Path.Combine(home, "Documents", "Downloads", "HostUpdate.dmg");
             Directory.CreateDirectory(Path.Combine(home, "Documents"));
             using var app = AppFixture.Launch(home, "-ver", "99.0", "-wcapps", how == "bad url" ? "http://127.0.0.1:1/HostUpdate.dmg" : web.Url("HostUpdate.dmg"));
             WaitShown("newer version");
@@ -173,14 +176,14 @@ namespace Pha_Mac.Tests
         }
 
         [Fact]
-        public void BadCommandLineShowsTheHelpAndQuits()
+        public async Task BadCommandLineShowsTheHelpAndQuits()
         {
             using var app = AppFixture.Unlaunched();
             app.Prepare(new[] { "-hod", "x", "stray" });
             var start = Task.Run(() => Driver.StartApp(new string[0]));
             WaitShown("-registerURL");
             Driver.Click("OK");
-            start.Wait();
+            await start;
             WaitQuit();
         }
 
@@ -203,7 +206,7 @@ namespace Pha_Mac.Tests
         {
             using var web = new LoopbackWeb();
             using var slow = new LoopbackWeb { SlowMs = 300 };
-            string home = AppFixture.NewHome(), bad = "http://127.0.0.1:1/s.json";
+            string bad = "http://127.0.0.1:1/s.json";
             var defaults = new NSDictionary();
             defaults.Add(AppDelegate.MDM_EXTERNAL_URL_KEY, ext == "ok" ? web.Doc("e.json", "Ext") : bad);
             if (intl != null)
