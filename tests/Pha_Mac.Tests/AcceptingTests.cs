@@ -51,15 +51,19 @@ namespace Pha_Mac.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void UntrustedHttpsCertificateAsksFirst(bool yes)
+        [InlineData("btnButton1")]
+        [InlineData("btnButton2")]
+        [InlineData("close")]
+        public void UntrustedHttpsCertificateAsksFirst(string answer)
         {
             using var web = new LoopbackWeb(https: true);
             using var app = AppFixture.Launch(new[] { "-hod", web.Doc("s.json", "Secure"), "-context", "persist" });
             WaitShown("127.0.0.1, presented untrusted certificate. Do you want to continue and connect?");
-            Driver.Click(yes ? "btnButton1" : "btnButton2");
-            if (yes)
+            if (answer == "close")
+                Driver.Close(Driver.Windows.First(w => w is AskUserAsync));
+            else
+                Driver.Click(answer);
+            if (answer == "btnButton1")
                 WaitRoot("Secure");
             else
             {
