@@ -54,6 +54,8 @@ namespace Phs
 			public GatewayConfig Config;
 			public CancellationTokenSource Cts = new CancellationTokenSource();
 			public GatewayLink Link;
+			/// <summary>The close handshake that the cancellation started.</summary>
+			public Task Closing = Task.CompletedTask;
 			public readonly List<string> Users = new List<string>();
 		}
 
@@ -90,14 +92,13 @@ namespace Phs
 		}
 
 		/// <summary>
-		/// Closes every connection.
+		/// Closes every connection; done when their close handshakes are.
 		/// </summary>
 		public Task StopAsync()
 		{
 			Settings.Instance.SettingsChangedOccasionally -= OnSettingsChanged;
 			started = false;
-			SyncConnections();
-			return Task.CompletedTask;
+			return SyncConnections();
 		}
 
 		/// <summary>
@@ -138,17 +139,19 @@ namespace Phs
 
 		/// <summary>
 		/// Opens a connection for each gateway in the list that has none and closes those of
-		/// gateways no longer in it.
+		/// gateways no longer in it; answers when those are closed.
 		/// </summary>
-		void SyncConnections()
+		Task SyncConnections()
 		{
 			var wanted = (started && !suspended) ? Settings.Instance.GatewayConfigs.CopyToArray() : new GatewayConfig[0];
 			var opened = new List<Connection>();
+			var closed = new List<Connection>();
 			lock (connections)
 			{
 				foreach (var gc in connections.Keys.Except(wanted).ToList())
 				{
 					connections[gc].Cts.Cancel();
+					closed.Add(connections[gc]);
 					connections.Remove(gc);
 				}
 				foreach (var gc in wanted)
@@ -168,6 +171,7 @@ namespace Phs
 				GatewayChanged();
 				RunAsync(c);
 			}
+			return Task.WhenAll(closed.Select(c => c.Closing));
 		}
 
 		void CloseAll()
@@ -216,7 +220,10 @@ namespace Phs
 			var a = await ConnectAsync(gc.Protocol, gc.Port, gc.StationSpecifier, context, true, gc.CertError, ct);
 			if (ct.IsCancellationRequested)
 			{
-				a.Link?.Dispose();
+				if (a.Link != null)
+				{
+					await a.Link.CloseAsync();
+				}
 				return;
 			}
 			gc.LastUpdate = DateTime.Now;
@@ -248,9 +255,15 @@ namespace Phs
 			c.Link = a.Link;
 			GatewayChanged();
 
-			int hr = await ServeAsync(c, ct);
+			// A cancelled connection ends with the close handshake, not by aborting the read.
+			int hr;
+			Task closing = null;
+			using (ct.Register(() => c.Closing = closing = a.Link.CloseAsync()))
+			{
+				hr = await ServeAsync(c, CancellationToken.None);
+			}
 			c.Link = null;
-			a.Link.Dispose();
+			await (closing ?? a.Link.CloseAsync());
 			EndSessions(c);
 			gc.IsConnectionActive = false;
 			if (!ct.IsCancellationRequested)
@@ -386,6 +399,7 @@ namespace Phs
 		static void TakeWelcome(GatewayConfig gc, JsonObject welcome)
 		{
 			gc.Name = (string)welcome["name"];
+			gc.StatusReportingProtocol = (string)welcome["statusReportingProtocol"] ?? "";
 			Guid guid;
 			if (Guid.TryParse((string)welcome["gatewayGuid"], out guid))
 			{

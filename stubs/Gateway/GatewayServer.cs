@@ -35,6 +35,8 @@ namespace GatewayStandIn
 	{
 		public Guid GatewayGuid { get; } = Guid.NewGuid();
 		public string Name { get; }
+		/// <summary>The status-reporting protocol that the welcome names.</summary>
+		public string StatusReportingProtocol { get; } = "JSON/1";
 		public int TcpPort { get; private set; }
 		public int WssPort { get; private set; }
 		/// <summary>Every line the stand-in reports: hosts coming and going and what they say.</summary>
@@ -199,7 +201,7 @@ namespace GatewayStandIn
 						if ((string)message["type"] == "hello")
 						{
 							host.Hello = message;
-							await host.Send(new JsonObject { ["type"] = "welcome", ["gatewayGuid"] = GatewayGuid.ToString(), ["name"] = Name }.ToJsonString());
+							await host.Send(new JsonObject { ["type"] = "welcome", ["gatewayGuid"] = GatewayGuid.ToString(), ["name"] = Name, ["statusReportingProtocol"] = StatusReportingProtocol }.ToJsonString());
 						}
 					}
 				}
@@ -256,6 +258,7 @@ namespace GatewayStandIn
 				var result = await socket.ReceiveAsync(buffer, cts.Token);
 				if (result.MessageType == WebSocketMessageType.Close)
 				{
+					await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token);
 					return null;
 				}
 				message.Write(buffer, 0, result.Count);

@@ -111,14 +111,15 @@ namespace MacPlatform
 			{
 				var app = state.App;
 				Nib.LoadMain(NSBundle.MainBundle.InfoDictionary["NSMainNibFile"]?.ToString() ?? "MainMenu", app);
+				// Read before the launch calls: an alert that the launch shows waits for its answer.
+				if (ConsoleInput)
+					Screen.StartReader();
 				app.Delegate?.WillFinishLaunching(new NSNotification("NSApplicationWillFinishLaunchingNotification", app));
 				// Opened for a URL: macOS sends its GetURL event between the two launch calls.
 				if (Environment.GetEnvironmentVariable("MACOS_OPEN_URL") is string url && url.Length > 0)
 					state.AppleEvents.SendGetUrl(url);
 				app.Delegate?.DidFinishLaunching(new NSNotification("NSApplicationDidFinishLaunchingNotification", app));
 				Launched?.Invoke();
-				if (ConsoleInput)
-					Screen.StartReader();
 				RunUntil(() => false);
 				if (crash != null)
 					ExceptionDispatchInfo.Capture(crash).Throw();

@@ -180,15 +180,28 @@ namespace Pha_Mac.Tests
         }
 
         [Fact]
-        public async Task BadCommandLineShowsTheHelpAndQuits()
+        public void BadCommandLineShowsTheHelpAndQuitsOnTheConsolesOk()
         {
-            using var app = AppFixture.Unlaunched();
-            app.Prepare(new[] { "-hod", "x", "stray" });
-            var start = Task.Run(() => Driver.StartApp(new string[0]));
-            WaitShown("-registerURL");
-            Driver.Click("OK");
-            await start;
-            WaitQuit();
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            foreach (var arg in new[] { typeof(AppController).Assembly.Location, "-wc", "http://x", "stray" })
+                psi.ArgumentList.Add(arg);
+            psi.Environment["HOME"] = home;
+            using var shown = new ManualResetEventSlim();
+            using var p = new Process { StartInfo = psi };
+            p.OutputDataReceived += (s, e) => { if (e.Data?.Contains("-registerURL") == true) shown.Set(); };
+            p.Start();
+            try
+            {
+                p.BeginOutputReadLine();
+                Assert.True(shown.Wait(20000), "the help was not shown");
+                p.StandardInput.WriteLine("click OK");
+                Assert.True(p.WaitForExit(10000), "the program did not quit");
+            }
+            finally
+            {
+                if (!p.HasExited)
+                    p.Kill();
+            }
         }
 
         [Fact]

@@ -138,7 +138,7 @@ namespace Pha_Mac.Tests
 			{
 				await pha.StartAsync();
 				WaitFor(() => gc.LastStatus == 0 && gc.IsConnectionActive);
-				Assert.Equal((gw.Name, gw.GatewayGuid, "127.0.0.1", true), (gc.Name, gc.GatewayGUID, gc.Address, gc.IsControlConnection));
+				Assert.Equal((gw.Name, gw.GatewayGuid, gw.StatusReportingProtocol, "127.0.0.1", true), (gc.Name, gc.GatewayGUID, gc.StatusReportingProtocol, gc.Address, gc.IsControlConnection));
 				Assert.NotEqual(DateTime.FromFileTime(0), gc.LastConnect);
 				Assert.True(changes > 0);
 				var hello = gw.Hosts.Single().Hello;
@@ -174,6 +174,12 @@ namespace Pha_Mac.Tests
 			gc.CertError.Action = CertErrorAction.trustPinned;
 			await pha.Reconnect();
 			WaitFor(() => gc.LastStatus == 0 && gc.IsConnectionActive);
+
+			int host = gw.Hosts.Single(h => h.Hello != null).Number;
+			await pha.StopAsync();
+			WaitFor(() => { lock (gatewaySaid) return gatewaySaid.Contains("host " + host + " disconnected"); });
+			lock (gatewaySaid)
+				Assert.DoesNotContain(gatewaySaid, l => l.Contains("handshake"));
 		}
 
 		[Theory]

@@ -201,6 +201,7 @@ namespace Proxy.Mono.Host.PhSettings
 			applying++;
 			try
 			{
+				ExtensionTagsAsDictionary = doc.ExtensionTags;
 				StationName = doc.StationName;
 				HostPIN = doc.HostPIN;
 				WorkstationID = !string.IsNullOrEmpty(doc.WorkstationID) ? doc.WorkstationID
@@ -214,7 +215,6 @@ namespace Proxy.Mono.Host.PhSettings
 					UserModeProfiles.Set(p.Key, p.Value ?? new UserModeProfile());
 				currentProfileKey = doc.CurrentProfileKey ?? "1";
 				Changed(SettingsEvents.seUserModeProfiles);
-				ExtensionTagsAsDictionary = doc.ExtensionTags;
 				GatewayConfigs.Update(g => SettingsContextManager.IsRoot(g.SettingsContext), 0, doc.Gateways);
 			}
 			finally
