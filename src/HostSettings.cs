@@ -30,11 +30,5 @@ namespace Pha_Mac
 			BeforeOrderFront?.Invoke (this, EventArgs.Empty);
 			base.MakeKeyAndOrderFront (sender);
 		}
-
-		public override void OrderFrontRegardless ()
-		{
-			BeforeOrderFront?.Invoke (this, EventArgs.Empty);
-			base.OrderFrontRegardless ();
-		}
 	}
 }

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Phd;
 using Proxy.Debug;
 using Proxy.Mono.Host.Gateway;
-using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Utility.PrxCom;
 
@@ -39,8 +38,7 @@ namespace Phs
 
 		/// <summary>
 		/// A gateway asks to let a user in (gateway, user, address, control); the answer is whether
-		/// the user is let in. Without a handler the user is let in only when the permission is
-		/// ptNone.
+		/// the user is let in.
 		/// </summary>
 		public event Func<GatewayConfig, string, string, bool, Task<bool>> ConnectRequested;
 		/// <summary>A gateway ended a user's session (gateway, user).</summary>
@@ -315,13 +313,10 @@ namespace Phs
 
 		async void OnConnectRequest(Connection c, string user, string address, bool control)
 		{
-			var handler = ConnectRequested;
 			bool granted = false;
 			try
 			{
-				granted = handler != null
-					? await handler(c.Config, user, address, control)
-					: Settings.Instance.Permission == (int)PermitState.ptNone;
+				granted = await ConnectRequested(c.Config, user, address, control);
 			}
 			catch (Exception e)
 			{

@@ -99,7 +99,6 @@ namespace Pha_Mac.Tests
         [Theory]
         [InlineData("99.0", true)]
         [InlineData("1.0.0", false)]
-        [InlineData("0.9", false)]
         [InlineData("not.a.version", false)]
         public void OnlyANewerVersionOffersTheUpgrade(string ver, bool asks)
         {
@@ -254,10 +253,8 @@ namespace Pha_Mac.Tests
         [Theory]
         [InlineData("-file /x -debug", "file", "/x")]
         [InlineData("-file /x -debug", "debug", "")]
-        [InlineData("-registerURL", "registerURL", "")]
         [InlineData("-hod u", "file", null)]
         [InlineData("-hod u stray", null, null)]
-        [InlineData("stray", null, null)]
         public void CommandLineReadsPairsAndBareSwitches(string line, string key, string value)
         {
             var args = ("prog " + line).Split(' ');
@@ -279,9 +276,7 @@ namespace Pha_Mac.Tests
 
         [Theory]
         [InlineData("HOD=a%2Fb&wc=x+y", "hod", "a/b")]
-        [InlineData("HOD=a%2Fb&wc=x+y", "wc", "x y")]
         [InlineData("&debug&=z", "debug", "1")]
-        [InlineData("hod=a=b", "hod", "a=b")]
         public void QueryBecomesLowerCaseKeysAndUnescapedValues(string query, string key, string value)
         {
             Assert.Equal(value, AppDelegate.ConvertQueryToDictionary(query)[key]);

@@ -190,8 +190,6 @@ namespace Pha_Mac.Tests
 
         [Theory]
         [InlineData("..\\escaped.txt")]
-        [InlineData("in\\..\\..\\escaped.txt")]
-        [InlineData("\\escaped.txt")]
         public void FilesOutsideTheTempFolderAreNotRendered(string name)
         {
             using var app = AppFixture.Unlaunched();

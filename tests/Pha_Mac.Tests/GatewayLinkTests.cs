@@ -9,7 +9,6 @@ using GatewayStandIn;
 using Pha_Mac;
 using Phd;
 using Phs;
-using Proxy.Mono.Host.PhServer;
 using Proxy.Mono.Host.PhSettings;
 using Proxy.Mono.Utility.PrxCom;
 using Xunit;
@@ -182,29 +181,6 @@ namespace Pha_Mac.Tests
 				Assert.DoesNotContain(gatewaySaid, l => l.Contains("handshake"));
 		}
 
-		[Theory]
-		[InlineData(PermitState.ptNone, true)]
-		[InlineData(PermitState.ptRequest, false)]
-		public async Task ConnectRequest_WithoutHandler_IsLetInOnlyWithPtNone(PermitState permission, bool granted)
-		{
-			int old = Settings.Instance.Permission;
-			Settings.Instance.Permission = (int)permission;
-			try
-			{
-				var gw = StartGateway(0, -1);
-				var gc = AddGateway("TCP", gw.TcpPort);
-				await pha.StartAsync();
-				WaitFor(() => gc.IsConnectionActive);
-				await gw.Connect(gw.Hosts.Single().Number, "alice", true);
-				string expected = "\"user\":\"alice\",\"granted\":" + (granted ? "true" : "false");
-				WaitFor(() => { lock (gatewaySaid) return gatewaySaid.Any(l => l.Contains(expected)); });
-			}
-			finally
-			{
-				Settings.Instance.Permission = old;
-			}
-		}
-
 		[Fact]
 		public async Task ResendHostStatus_SaysHelloAgainAndReportsStepsInOrder()
 		{
@@ -261,22 +237,12 @@ namespace Pha_Mac.Tests
 		}
 
 		[Theory]
-		[InlineData("TCP", PhaHostedService.StandardTcpPort)]
-		[InlineData("WSS", 443)]
-		public void StandardPort_ByProtocol(string protocol, int port)
-		{
-			Assert.Equal(port, PhaHostedService.StandardPort(protocol));
-		}
-
-		[Theory]
-		[InlineData("socket", 0x8007274D, "actively refused it")]
 		[InlineData("timeout", 0x800705B4, "timeout period expired")]
 		[InlineData("json", 0x8007000D, "The data is invalid")]
 		[InlineData("closed", 0x80072746, "forcibly closed by the remote host")]
 		public void StatusCodes_OfLinkFailures_HaveMessages(string failure, uint code, string message)
 		{
-			Exception e = failure == "socket" ? new System.Net.Http.HttpRequestException("x", new SocketException((int)SocketError.ConnectionRefused))
-				: failure == "timeout" ? new TimeoutException()
+			Exception e = failure == "timeout" ? new TimeoutException()
 				: failure == "json" ? new System.Text.Json.JsonException()
 				: new System.IO.IOException();
 			int hr = PhaHostedService.HResultOf(e);

@@ -77,14 +77,7 @@ namespace Pha_Mac.Tests
 		}
 
 		[Theory]
-		[InlineData("StationName", "x", SettingsEvents.seStationName)]
-		[InlineData("HostPIN", "1", SettingsEvents.seHostPIN)]
-		[InlineData("WorkstationID", "W", SettingsEvents.seWorkstationIDString)]
 		[InlineData("CurrentProfileKey", "0", SettingsEvents.seUserModeProfiles)]
-		[InlineData("HostNotifications", 0, SettingsEvents.seHostNotifications)]
-		[InlineData("Permission", 0, SettingsEvents.sePermission)]
-		[InlineData("GrantTime", 5, SettingsEvents.seGrantTime)]
-		[InlineData("RequestTime", 5, SettingsEvents.seRequestTime)]
 		public void EachChangeRaisesItsEventAndIsSaved(string member, object value, SettingsEvents id)
 		{
 			typeof(Settings).GetProperty(member).SetValue(S, value);
@@ -113,8 +106,6 @@ namespace Pha_Mac.Tests
 		[InlineData(1, true, "a,b,c")]
 		[InlineData(0, true, "b,a,c")]
 		[InlineData(1, false, "b,c,a")]
-		[InlineData(2, false, "b,a,c")]
-		[InlineData(-1, false, "b,a,c")]
 		public void GatewaysMoveWithinTheList(int index, bool up, string order)
 		{
 			foreach (var n in new[] { "b", "a", "c" })

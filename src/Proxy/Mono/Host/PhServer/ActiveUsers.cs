@@ -75,19 +75,5 @@ namespace Proxy.Mono.Host.PhServer
 				ActiveUserRemoved?.Invoke(this, new ActiveUserEventArgs(record));
 			return removed;
 		}
-
-		/// <summary>
-		/// Tells the listeners that a record's fields changed.
-		/// </summary>
-		public void Changed(ActiveUserRecord record)
-		{
-			ActiveUserChanged?.Invoke(this, new ActiveUserEventArgs(record));
-		}
-
-		public void Clear()
-		{
-			lock (records) records.Clear();
-			RecordsChanged?.Invoke(this, EventArgs.Empty);
-		}
 	}
 }

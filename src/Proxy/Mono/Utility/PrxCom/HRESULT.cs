@@ -7,8 +7,6 @@ namespace Proxy.Mono.Utility.PrxCom
         public const int S_OK = 0;
         public const int E_FAIL = unchecked((int)0x80004005);
         public const int E_INVALIDARG = unchecked((int)0x80070057);
-        public const int E_FILE_NOT_FOUND = unchecked((int)0x80070002);
-        public const int E_OUTOFMEMORY = unchecked((int)0x8007000E);
         // The gateway link's codes (socket errors are HRESULT_FROM_WIN32 of the WSA code).
         public const int E_ABORT = unchecked((int)0x80004004);
         public const int ERROR_INVALID_DATA = unchecked((int)0x8007000D);
@@ -28,8 +26,6 @@ namespace Proxy.Mono.Utility.PrxCom
             { S_OK, "The operation completed successfully." },
             { E_FAIL, "Unspecified error." },
             { E_INVALIDARG, "One or more arguments are not valid." },
-            { E_FILE_NOT_FOUND, "The system cannot find the file specified." },
-            { E_OUTOFMEMORY, "Not enough memory resources are available to complete this operation." },
             { E_ABORT, "Operation aborted." },
             { ERROR_INVALID_DATA, "The data is invalid." },
             { ERROR_TIMEOUT, "This operation returned because the timeout period expired." },
