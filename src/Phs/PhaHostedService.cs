@@ -52,8 +52,8 @@ namespace Phs
 			public GatewayConfig Config;
 			public CancellationTokenSource Cts = new CancellationTokenSource();
 			public GatewayLink Link;
-			/// <summary>The close handshake that the cancellation started.</summary>
-			public Task Closing = Task.CompletedTask;
+			/// <summary>The close handshake that the cancellation started, null before.</summary>
+			public Task Closing;
 			public readonly List<string> Users = new List<string>();
 		}
 
@@ -169,7 +169,7 @@ namespace Phs
 				GatewayChanged();
 				RunAsync(c);
 			}
-			return Task.WhenAll(closed.Select(c => c.Closing));
+			return Task.WhenAll(closed.Select(c => c.Closing ?? Task.CompletedTask));
 		}
 
 		void CloseAll()
@@ -255,13 +255,12 @@ namespace Phs
 
 			// A cancelled connection ends with the close handshake, not by aborting the read.
 			int hr;
-			Task closing = null;
-			using (ct.Register(() => c.Closing = closing = a.Link.CloseAsync()))
+			using (ct.Register(() => c.Closing = a.Link.CloseAsync()))
 			{
-				hr = await ServeAsync(c, CancellationToken.None);
+				hr = await ServeAsync(c);
 			}
 			c.Link = null;
-			await (closing ?? a.Link.CloseAsync());
+			await (c.Closing ?? a.Link.CloseAsync());
 			EndSessions(c);
 			gc.IsConnectionActive = false;
 			if (!ct.IsCancellationRequested)
@@ -272,15 +271,16 @@ namespace Phs
 		}
 
 		/// <summary>
-		/// Reads the gateway's messages until the connection ends; answers the status it ended with.
+		/// Reads the gateway's messages until the connection ends (a cancellation closes it); answers
+		/// the status it ended with.
 		/// </summary>
-		async Task<int> ServeAsync(Connection c, CancellationToken ct)
+		async Task<int> ServeAsync(Connection c)
 		{
 			try
 			{
 				while (true)
 				{
-					JsonObject m = await c.Link.ReceiveAsync(ct);
+					JsonObject m = await c.Link.ReceiveAsync(CancellationToken.None);
 					if (m == null)
 					{
 						return HRESULT.WSAECONNRESET;
