@@ -175,7 +175,11 @@ namespace Pha_Mac
                 if (CmdLineState.FromOtherInstance != 0)
                 {
                     int openerPID = CmdLineState.FromOtherInstance;
-                    Process openerProc = Process.GetProcessById(openerPID);
+                    Process openerProc = null;
+                    try {
+                        openerProc = Process.GetProcessById(openerPID);
+                    } catch (ArgumentException) {
+                    }
                     Log.WriteInfo((uint)PrxLog.Msk.MODULE_STATE, "AppDelegate.DidFinishLaunching looking for parent process {0}, found {1}", openerPID, openerProc?.ProcessName ?? "nothing");
                     if (openerProc != null) {
                         openerProc.EnableRaisingEvents = true;
@@ -689,6 +693,7 @@ namespace Pha_Mac
                     client.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue() { NoCache = true };
                     client.Timeout = TimeSpan.FromSeconds(20);
                     using (HttpResponseMessage response = await client.GetAsync(url)) {
+                        response.EnsureSuccessStatusCode();
                         using (HttpContent content = response.Content) {
                             return await content.ReadAsStringAsync();
                         }
@@ -960,6 +965,14 @@ namespace Pha_Mac
 			string hod = progargs["hod"];
 			string hodsettings = progargs["hodsettings"];
 			if (file != null && file.Length != 0) {
+				var confirm = new NSAlert() {
+					MessageText = String.Format("Load the host settings from the file {0}?", file),
+					AlertStyle = NSAlertStyle.Warning
+				};
+				confirm.AddButton("OK");
+				confirm.AddButton("Cancel");
+				if (confirm.RunModal() != 1000) // NSAlertFirstButtonReturn
+					return (int) PrxCom.HRESULT.E_ABORT;
                 Log.WriteInfo ((uint) PrxLog.Msk.MODULE_STATE, "StateFromUrl setting HODSettingsFile to {0}", file);
                 state.HODSettingsFile = file;
             }

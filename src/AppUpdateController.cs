@@ -124,7 +124,7 @@ namespace Pha_Mac {
 			this.state = State.UPDATING;
 			this.ReportProgress (MOUNT_PART, string.Format ("Opening downloaded update image: {0}.", this.downloadFile));
 
-			if (NSWorkspace.SharedWorkspace.OpenUrl (new NSUrl ("file://" + this.downloadFile))) {
+			if (NSWorkspace.SharedWorkspace.OpenUrl (NSUrl.CreateFileUrl (new [] { this.downloadFile }))) {
 				this.ReportSuccess ("Running update. Application will now exit.");
 			} else {
 				this.ReportProgress (100.0, string.Format ("Error launching {0}", this.downloadFile));
@@ -145,8 +145,8 @@ namespace Pha_Mac {
 			this.txtUpdate.StringValue = message;
 
 			this.CloseApp = true;
-			Thread.Sleep (1000);
-			this.CloseUpdateUI ();
+			var closeTimer = NSTimer.CreateScheduledTimer (1.0, (t) => this.CloseUpdateUI ());
+			NSRunLoop.Current.AddTimer (closeTimer, NSRunLoopMode.ModalPanel);
 		}
 
 		private void ReportError (string error)
@@ -174,8 +174,9 @@ namespace Pha_Mac {
 		{
 			this.BeginInvokeOnMainThread (() => {
 				var kBpart = e.TotalBytesToReceive / 100.0;
-				var percent = e.BytesReceived / kBpart * (DOWNLOAD_PART/100.0);
-				ReportProgress (percent, String.Format ("Downloading: {0:F1}KB of {1:F1}KB.", e.BytesReceived / 1024.0, e.TotalBytesToReceive / 1024.0));
+				var percent = kBpart > 0 ? e.BytesReceived / kBpart * (DOWNLOAD_PART/100.0) : 0.0;
+				ReportProgress (percent, kBpart > 0 ? String.Format ("Downloading: {0:F1}KB of {1:F1}KB.", e.BytesReceived / 1024.0, e.TotalBytesToReceive / 1024.0)
+					: String.Format ("Downloading: {0:F1}KB.", e.BytesReceived / 1024.0));
 			});
 		}
 
@@ -204,6 +205,7 @@ namespace Pha_Mac {
 		{
 			this.client.DownloadProgressChanged -= this.Client_DownloadProgressChanged;  
 			this.client.DownloadFileCompleted -= this.Client_DownloadFileCompleted;
+			this.client.Dispose ();
 
 			NSWorkspace.SharedWorkspace.NotificationCenter.RemoveObserver (this, "NSWorkspaceDidMountNotification", null);
 			NSApplication.SharedApplication.StopModal ();

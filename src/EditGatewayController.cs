@@ -120,12 +120,11 @@ namespace Pha_Mac {
             int port = 0;
             string portValue = comboPort.StringValue;
             if (portValue != this.StandardPort.ToString()) {
-                bool isNumber = portValue.All(char.IsDigit);
+                bool isNumber = portValue.All(char.IsDigit) && Int32.TryParse(portValue, out port);
                 if (!isNumber) {
                     HostSettingsController.Alert(this.Window, "Port should be a number from 1 to 65535.");
                     return;
                 }
-                port = Int32.Parse(portValue);
                 if (port <= 0 || port > 65535) {
                     HostSettingsController.Alert(this.Window, "Port should be a number from 1 to 65535.");
                     return;
@@ -157,7 +156,7 @@ namespace Pha_Mac {
             this.IsChanged =  this.OriginalPort != this.Port ||
                               this.OriginalProtocol != this.Protocol ||
                               this.OriginalStationSpecifier != this.StationSpecifier;
-            if (this.IsChanged && isNewValue) {
+            if (this.IsChanged && (isNewValue || this.IsCanceled)) {
                 bool connectionOK = await TestGateway();
             }
             else {

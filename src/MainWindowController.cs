@@ -164,7 +164,7 @@ namespace Pha_Mac
 					}
                     // The alert check runs only in Connected and Error; other states leave its
                     // previous setting as it was.
-                    EnableCheckForAlerts(false);
+                    EnableCheckForAlerts(true);
                     break;
 
                 case Phs.HostState.Error:

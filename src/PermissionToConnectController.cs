@@ -277,10 +277,7 @@ namespace Pha_Mac
 					Granted = true;
 				}
 
-				// This path closes the window without CloseImp, so the user event subscriptions
-				// and the active users dialog stay as they are.
-				StopTimer();
-				Window.Close();
+				CloseImp();
 			}
 		}
 

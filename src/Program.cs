@@ -147,16 +147,16 @@ namespace Pha_Mac
             MacFileLogger.Shutdown();
         }
 
-        // Give group and others full access to the log directory, with the sticky bit
-        // set so that only the owner of a file can remove or rename it
+        // Give the group full access and others read access to the log directory, with the
+        // sticky bit set so that only the owner of a file can remove or rename it
         private static void ShareLogDirectory(string path)
         {
             ProcessStartInfo chmodInfo = new ProcessStartInfo("chmod");
-            chmodInfo.ArgumentList.Add("g=rwx,o=rwx,+t");
+            chmodInfo.ArgumentList.Add("g=rwx,o=rx,+t");
             chmodInfo.ArgumentList.Add(path);
             // The process is not awaited, so the permission change may still be pending when the
             // logger opens its file.
-            Process.Start(chmodInfo);
+            Process.Start(chmodInfo)?.Dispose();
         }
     }
 }

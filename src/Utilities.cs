@@ -27,9 +27,13 @@ namespace Pha_Mac
                 return ConfigErrorType.CertError;
             }
 
-            // Any config that is non-null without a certificate error is classed as a regular
-            // error.
-            return ConfigErrorType.RegularError;
+            // A config whose last status is neither succeeded nor pending is a regular error.
+            if( config.LastStatus != Pha.Service.PHA_SERVER_CONNECT_RESULT.ModelsSucceeded
+                && config.LastStatus != Pha.Service.PHA_SERVER_CONNECT_RESULT.ModelsPending ) {
+                return ConfigErrorType.RegularError;
+            }
+
+            return ConfigErrorType.NoError;
         }
 
  		/// <summary>

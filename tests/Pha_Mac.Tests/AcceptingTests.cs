@@ -119,10 +119,10 @@ namespace Pha_Mac.Tests
         public void UpgradeDownloadsOpensAndQuits(string how)
         {
             using var web = new LoopbackWeb { SlowMs = how == "cancel" ? 30 : 0 };
-            web.Files["HostUpdate.dmg"] = new byte[300000];
-            string update = Path.Combine(home, "Documents", "Downloads", "HostUpdate.dmg");
+            web.Files["Host%231.dmg"] = new byte[300000];
+            string update = Path.Combine(home, "Documents", "Downloads", "Host#1.dmg");
             Directory.CreateDirectory(Path.Combine(home, "Documents"));
-            using var app = AppFixture.Launch(home, "-ver", "99.0", "-wcapps", how == "bad url" ? "http://127.0.0.1:1/HostUpdate.dmg" : web.Url("HostUpdate.dmg"));
+            using var app = AppFixture.Launch(home, "-ver", "99.0", "-wcapps", how == "bad url" ? "http://127.0.0.1:1/HostUpdate.dmg" : web.Url("Host%231.dmg"));
             WaitShown("newer version");
             Driver.Click("btnButton1");
             if (how == "install")
@@ -148,10 +148,13 @@ namespace Pha_Mac.Tests
         [InlineData("hod={0}&context=persist", "Url", true)]
         [InlineData("", "missing activation URI", false)]
         [InlineData("wc=x&context=persist", "missing hod=url or hodsettings=blob", false)]
+        [InlineData("file={1}&context=persist", "Load the host settings from the file", false)]
         public void UrlEventLoadsSettingsOrAlerts(string query, string expect, bool atLaunch)
         {
             using var web = new LoopbackWeb();
-            string url = "proxyremotehost://?" + string.Format(query, Uri.EscapeDataString(web.Doc("s.json", "Url")));
+            string file = Path.Combine(home, "s.json");
+            File.WriteAllText(file, "{ \"StationName\": \"File\" }");
+            string url = "proxyremotehost://?" + string.Format(query, Uri.EscapeDataString(web.Doc("s.json", "Url")), Uri.EscapeDataString(file));
             Environment.SetEnvironmentVariable("MACOS_OPEN_URL", atLaunch ? url : null);
             using var app = AppFixture.Launch();
             Environment.SetEnvironmentVariable("MACOS_OPEN_URL", null);
@@ -164,7 +167,10 @@ namespace Pha_Mac.Tests
             else
             {
                 WaitShown(expect);
+                Assert.NotEqual("File", Settings.Instance.StationName);
                 Driver.Click("OK");
+                if (query.StartsWith("file"))
+                    WaitRoot("File");
             }
         }
 
@@ -210,6 +216,16 @@ namespace Pha_Mac.Tests
             using var app = AppFixture.Launch(new[] { "-from_instance", opener.Id.ToString() });
             opener.Kill();
             WaitQuit();
+        }
+
+        [Fact]
+        public void AnOpenerThatHasAlreadyEndedIsNotWaitedFor()
+        {
+            using var opener = Process.Start("true");
+            opener.WaitForExit();
+            using var app = AppFixture.Launch(new[] { "-from_instance", opener.Id.ToString() });
+            Driver.WaitFor(() => app.LogText.Contains("looking for parent process " + opener.Id + ", found nothing"), 10000);
+            Assert.True(Driver.Running);
         }
 
         [Theory]

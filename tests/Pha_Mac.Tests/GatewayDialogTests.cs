@@ -74,6 +74,19 @@ namespace Pha_Mac.Tests
 		}
 
 		[Fact]
+		public void AnEmptyPort_IsRefusedWithAnAlert()
+		{
+			using (Open())
+			{
+				Driver.Pick("segGateway", 0);
+				Driver.Type("txtStationSpecifier", "localhost");
+				Driver.Type("comboPort", "");
+				Driver.Click("btnOk");
+				Driver.WaitFor(() => Driver.Render(Driver.Windows.Last()).Contains("Port should be a number from 1 to 65535."));
+			}
+		}
+
+		[Fact]
 		public void AFailedTest_OffersToAddAnyway_AndTheErrorLightsAlert()
 		{
 			using (Open())

@@ -71,6 +71,19 @@ namespace Pha_Mac.Tests
             Assert.IsType<SystemDiagnosticsLogger>(LogManager.PrxLog);
         }
 
+        [Fact]
+        public void TheLogFolderIsSharedWithTheGroupOnly()
+        {
+            MainClass.SetupLogging();
+            string dir = Path.GetDirectoryName(MacFileLogger.LogFilePath);
+            File.SetUnixFileMode(dir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            MainClass.ShutdownLogging();
+            MainClass.SetupLogging();
+            MainClass.ShutdownLogging();
+            Driver.WaitFor(() => File.GetUnixFileMode(dir).HasFlag(UnixFileMode.StickyBit));
+            Assert.False(File.GetUnixFileMode(dir).HasFlag(UnixFileMode.OtherWrite));
+        }
+
         [Theory]
         [InlineData("new/folder", true)]
         [InlineData("file/folder", false)]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using AppKit;
 using GatewayStandIn;
@@ -110,6 +111,8 @@ namespace Pha_Mac.Tests
 			}
 			WaitSaid(Answer("alice", granted));
 			Assert.Equal(granted ? 1 : 0, ActiveUsers.Instance.Records.Count);
+			var added = (Delegate)typeof(ActiveUsers).GetField("ActiveUserAdded", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ActiveUsers.Instance);
+			Assert.DoesNotContain(added?.GetInvocationList() ?? new Delegate[0], d => d.Target is PermissionToConnectController);
 		}
 
 		[Fact]

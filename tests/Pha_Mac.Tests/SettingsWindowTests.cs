@@ -53,7 +53,7 @@ namespace Pha_Mac.Tests
 				Driver.Click("Ok");
 				Assert.Equal("%Room% " + new string('x', 73), S.StationName);
 				Driver.WaitFor(() => Text("txtEvaluatesTo") == "12 " + new string('x', 73));
-				Assert.Contains(new string('x', 73) + "\"", Saved);
+				Driver.WaitFor(() => Saved.Contains(new string('x', 73) + "\""));
 				string pushed = Convert.ToBase64String(Encoding.UTF8.GetBytes(@"{""StationName"":""Pushed-%Desk%"",""ExtensionTags"":{""Desk"":""D7""}}"));
 				Driver.Url("proxyremotehost://?hodsettings=" + Uri.EscapeDataString(pushed) + "&context=persist");
 				Driver.WaitFor(() => Text("txtEvaluatesTo") == "Pushed-D7");

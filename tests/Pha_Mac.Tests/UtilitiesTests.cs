@@ -1,4 +1,6 @@
 using System;
+using Proxy.Mono.Host.PhSettings;
+using Proxy.Mono.Utility.PrxCom;
 using Xunit;
 
 namespace Pha_Mac.Tests
@@ -22,6 +24,14 @@ namespace Pha_Mac.Tests
             {
                 Environment.SetEnvironmentVariable("MACOS_VERSION_STRING", null);
             }
+        }
+
+        [Theory]
+        [InlineData(0, ConfigErrorType.NoError)]
+        [InlineData(HRESULT.WSAECONNREFUSED, ConfigErrorType.RegularError)]
+        public void AGatewayIsARegularErrorByItsLastStatus(int status, ConfigErrorType expected)
+        {
+            Assert.Equal(expected, Utilities.GetConfigErrorType(new GatewayConfig { LastStatus = status }));
         }
     }
 }

@@ -39,6 +39,8 @@ namespace Proxy.Mono.Common.PrxClipboard {
         protected virtual void Dispose(bool disposing) {
             if (disposed)
                 return;
+            if (disposing)
+                EndEnumData();
 
             // Don't leave file contents in temporary files
             foreach (FormatEtc fmtetc in formats_) {
@@ -569,12 +571,12 @@ namespace Proxy.Mono.Common.PrxClipboard {
                         result = item.SetStringForType(str, typeName);
                         break;
                     case (ushort) ClipboardFormats.CF_TEXT:  // UTF-8 on Mac, ANSI code page on Windows
-                        str = Encoding.ASCII.GetString(fmtetc.data_);
+                        str = Encoding.UTF8.GetString(fmtetc.data_);
                         str = FormatMacLineEndings(str);
                         result = item.SetStringForType(str, typeName);
                         break;
                     case (ushort) ClipboardFormats.CF_OEMTEXT:  // UTF-8 on Mac, ANSI code page on Windows
-                        str = Encoding.ASCII.GetString(fmtetc.data_);
+                        str = Encoding.UTF8.GetString(fmtetc.data_);
                         str = FormatMacLineEndings(str);
                         result = item.SetStringForType(str, typeName);
                         break;
