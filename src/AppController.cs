@@ -12,7 +12,7 @@ using Proxy.Mono.Utility.PrxLog;
 namespace Pha_Mac
 {
     /// <summary>
-    /// The host's controller: start and end (DESIGN.md §3), the services, the host's state for the
+    /// The host's controller: start and end, the services, the host's state for the
     /// status panel, and the windows that the program opens from code.
     /// </summary>
     public class AppController

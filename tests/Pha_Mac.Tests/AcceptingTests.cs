@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Pha_Mac.Tests
 {
-    /// <summary>The ways in of settings (issue 6): command line, proxyremotehost: URLs, MDM defaults.</summary>
+    /// <summary>The ways in of settings: command line, proxyremotehost: URLs, MDM defaults.</summary>
     public class AcceptingTests : IDisposable
     {
         readonly string home = AppFixture.NewHome();
