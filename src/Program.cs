@@ -21,7 +21,7 @@ namespace Pha_Mac
         {
             // Setup a default logging configuration, which will be overridden if
             // the user's config file can be loaded
-            Pha_Mac.MainClass.SetupLogging();
+            SetupLogging();
             try
             {
                 // Native components are loaded before AppKit starts and unloaded only after the
@@ -36,7 +36,7 @@ namespace Pha_Mac
                 // Written to the console first because the file logger may be the thing that
                 // failed.
                 Console.WriteLine(string.Format("Main caught exception: {0}, HResult: 0x{1:X}, StackTrace:\r{2}",
-                (object)ex.Message, (object)ex.HResult, (object)ex.StackTrace));
+                ex.Message, ex.HResult, ex.StackTrace));
                 // If we encounter a fatal error, set up emergency logging that
                 // records everything we can for troubleshooting
                 SetupLogging(true);
@@ -57,10 +57,10 @@ namespace Pha_Mac
         public static void SetupLogging(bool Emergency = false)
         {
             Console.WriteLine("");
-            Console.WriteLine(string.Format("---------- {0} ----------------------------------------", (object)DateTime.Now.ToString()));
+            Console.WriteLine(string.Format("---------- {0} ----------------------------------------", DateTime.Now.ToString()));
             // Minimize logging while we wait to load configuration file
-            Proxy.Mono.Utility.PrxLog.LogManager.LogLevel = Proxy.Mono.Utility.PrxLog.LogLevel.Fatal;
-            Proxy.Mono.Utility.PrxLog.LogManager.DebugFlags = 0UL;
+            LogManager.LogLevel = LogLevel.Fatal;
+            LogManager.DebugFlags = 0UL;
             // If we're in an emergency, log the fact that we're here
             string suffixMsg = Emergency ? " (Emergency)" : "";
             try
@@ -72,53 +72,53 @@ namespace Pha_Mac
                     string logging_CfgFileRelative = "Library/Preferences/com.brisarix/hostagent.logging.plist";
                     // The per-user file is preferred over the system-wide one; if neither exists
                     // the Fatal level set above stays in effect.
-                    string path1_1 = Path.Combine(System.Environment.GetEnvironmentVariable("HOME") ?? "~", logging_CfgFileRelative);
-                    string path1_2 = Path.Combine("/", logging_CfgFileRelative);
+                    string userConfigPath = Path.Combine(System.Environment.GetEnvironmentVariable("HOME") ?? "~", logging_CfgFileRelative);
+                    string systemConfigPath = Path.Combine("/", logging_CfgFileRelative);
                     // Attempt to load the configuration
-                    if (File.Exists(path1_1))
+                    if (File.Exists(userConfigPath))
                     {
                         // load the logging settings into the log manager
-                        debugLogSettings.LoadLogSettings(path1_1);
+                        debugLogSettings.LoadLogSettings(userConfigPath);
                     }
-                    else if (File.Exists(path1_2))
+                    else if (File.Exists(systemConfigPath))
                     {
-                        debugLogSettings.LoadLogSettings(path1_2);
+                        debugLogSettings.LoadLogSettings(systemConfigPath);
                     }
                 }
                 else
                 {
                     // If we're in an emergency mode, log everything we can
-                    Proxy.Mono.Utility.PrxLog.LogManager.LogLevel = Proxy.Mono.Utility.PrxLog.LogLevel.Debug;
-                    Proxy.Mono.Utility.PrxLog.LogManager.DebugFlags = ulong.MaxValue;
+                    LogManager.LogLevel = LogLevel.Debug;
+                    LogManager.DebugFlags = ulong.MaxValue;
                 }
 
                 // Create the path to the log file, or throw
                 string logging_Directory = "Library/Logs/com.brisarix/";
-                string logPath1 = System.Environment.GetEnvironmentVariable("HOME") ?? "~";
+                string logRoot = System.Environment.GetEnvironmentVariable("HOME") ?? "~";
                 string username = System.Environment.UserName;
                 // root or an empty user name logs under the system Library, so "/" +
                 // "Library/Logs/com.brisarix/".
                 if ((username.Length == 0) || (username == "root"))
                 {
-                    logPath1 = "/";
+                    logRoot = "/";
                 }
-                string logPath1_1 = Path.Combine(logPath1, logging_Directory);
-                string logPath1_2 = Path.Combine("/", logging_Directory);
+                string userLogPath = Path.Combine(logRoot, logging_Directory);
+                string systemLogPath = Path.Combine("/", logging_Directory);
 
                 // Check to see if os/x can write to the possible log paths
-                if (Utilities.IsDirectoryWritableNoThrow(logPath1_1))
+                if (Utilities.IsDirectoryWritableNoThrow(userLogPath))
                 {
-                    Console.WriteLine(string.Format("SetupLogging{0} found writable directory {1}", suffixMsg, logPath1_1));
-                    ShareLogDirectory(logPath1_1);
+                    Console.WriteLine(string.Format("SetupLogging{0} found writable directory {1}", suffixMsg, userLogPath));
+                    ShareLogDirectory(userLogPath);
                     // The file logger takes the level current at this point, so the configuration
                     // file has to be loaded before this call.
-                    Proxy.Mono.Utility.PrxLog.MacFileLogger.Setup(logPath1_1, "hostagent", Proxy.Mono.Utility.PrxLog.LogManager.LogLevel);
+                    MacFileLogger.Setup(userLogPath, "hostagent", LogManager.LogLevel);
                 }
-                else if (Utilities.IsDirectoryWritableNoThrow(logPath1_2))
+                else if (Utilities.IsDirectoryWritableNoThrow(systemLogPath))
                 {
-                    Console.WriteLine(string.Format("SetupLogging{0} found writable directory {1}", suffixMsg, logPath1_2));
-                    ShareLogDirectory(logPath1_2);
-                    Proxy.Mono.Utility.PrxLog.MacFileLogger.Setup(logPath1_2, "hostagent", Proxy.Mono.Utility.PrxLog.LogManager.LogLevel);
+                    Console.WriteLine(string.Format("SetupLogging{0} found writable directory {1}", suffixMsg, systemLogPath));
+                    ShareLogDirectory(systemLogPath);
+                    MacFileLogger.Setup(systemLogPath, "hostagent", LogManager.LogLevel);
                 }
                 else
                 {
@@ -126,18 +126,18 @@ namespace Pha_Mac
                 }
 
                 // Create a log session
-                Proxy.Mono.Utility.PrxLog.LogManager.PrxLog = (IPrxLog)new Proxy.Mono.Utility.PrxLog.MacFileLogger("Phs");
+                LogManager.PrxLog = new MacFileLogger("Phs");
                 // Confirms in the new log that setup completed; the emergency suffix marks a
                 // fallback run.
-                new InstanceLogger(Log.Logger, (string)null).WriteInfo("SetupLogging{0} complete", (object)suffixMsg);
+                new InstanceLogger(Log.Logger, null).WriteInfo("SetupLogging{0} complete", suffixMsg);
             }
             catch (Exception ex)
             {
-                string errString = string.Format("Phs SetupLogging{0} Failed setup logging: {1} - {2}", (object)suffixMsg, (object)ex, (object)ex.Message);
+                string errString = string.Format("Phs SetupLogging{0} Failed setup logging: {1} - {2}", suffixMsg, ex, ex.Message);
                 Console.WriteLine(errString);
                 // log to syslogd in the rare case that we can't find our log directory
-                Proxy.Mono.Utility.PrxLog.MacFileLogger.WriteErrorToSyslog(errString);
-                Proxy.Mono.Utility.PrxLog.LogManager.PrxLog = (IPrxLog)new SystemDiagnosticsLogger();
+                MacFileLogger.WriteErrorToSyslog(errString);
+                LogManager.PrxLog = new SystemDiagnosticsLogger();
                 Log.WriteError(errString);
             }
         }
