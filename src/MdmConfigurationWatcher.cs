@@ -14,7 +14,7 @@ namespace Pha_Mac
         /// <summary>
         /// Debug flag value passed to every log call in this class.
         /// </summary>
-        private const ulong DebugFlagsInitialization = 2097152UL;
+        private const ulong DebugFlagsInitialization = (ulong)Msk.INITIALIZATION;
 
         private readonly string[] _keysToWatch = new[] { "mdm_external_settings_url", "mdm_internal_settings_url" };
 

@@ -17,10 +17,10 @@ namespace Pha_Mac
 		/// or failing to open it counts as a rejection.
 		/// </summary>
 		public bool Granted { get; private set; }
-		public PermissionToConnect Window { get { return (PermissionToConnect)base.Window; } }
+		public new PermissionToConnect Window { get { return (PermissionToConnect)base.Window; } }
 
 		/// <summary>
-		/// 1 means the countdown ends in rejection; any other value means it ends in acceptance.
+		/// ptRequest means the countdown ends in rejection; any other value means it ends in acceptance.
 		/// </summary>
 		private int Permission { get; set; }
 		/// <summary>
@@ -146,7 +146,7 @@ namespace Pha_Mac
 			}
 			else
 			{
-                txtCountdownMessage.StringValue = string.Format("Waiting indefinitely for user input...");
+                txtCountdownMessage.StringValue = "Waiting indefinitely for user input...";
 			}
 
 			// Starts from the users active now; the add and remove events below keep the list up
@@ -245,14 +245,14 @@ namespace Pha_Mac
 
 		private void RefreshTimerMessage()
 		{
-			if (Permission == 1)
+			if (Permission == (int)PermitState.ptRequest)
 			{
-                txtCountdownMessage.StringValue = string.Format("Time remaining before automatic rejection:");
+                txtCountdownMessage.StringValue = "Time remaining before automatic rejection:";
 				txtCountdown.StringValue = string.Format("{0} seconds", Time);
             }
 			else
 			{
-                txtCountdownMessage.StringValue = string.Format("Time remaining before automatic acceptance:");
+                txtCountdownMessage.StringValue = "Time remaining before automatic acceptance:";
 				txtCountdown.StringValue = string.Format("{0} seconds", Time);
             }
 		}
@@ -268,7 +268,7 @@ namespace Pha_Mac
 			}
 			else
 			{
-				if (Permission == 1)
+				if (Permission == (int)PermitState.ptRequest)
 				{
 					Granted = false;
 				}
@@ -302,7 +302,7 @@ namespace Pha_Mac
 		/// </summary>
 		private void CloseImp()
 		{
-			// This is called in OnYes/OnNo/CloseDialog
+			// This is called in OnYes/OnNo/CloseDialog/OnTimer
 			StopTimer();
 			UnsubscribeFromUserNotifications();
 			Window.Close();

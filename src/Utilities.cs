@@ -64,7 +64,7 @@ namespace Pha_Mac
 	            // Fewer than two parts, e.g. "11", cannot give major and minor, so the oldest
 	            // listed version is returned.
 	            if ( MajorMinor.Length < 2 ) {
-	            	Log.WriteError(2097152ul, "Utilities::OSXMajorMinorVersion {0}: Bad Format", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
+	            	Log.WriteError((uint)PrxLog.Msk.INITIALIZATION, "Utilities::OSXMajorMinorVersion {0}: Bad Format", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
 	            	return OSXSnowLeopard;
 	            }
 
@@ -73,10 +73,10 @@ namespace Pha_Mac
 	            	// gives 1100 and up.
 	            	return (int.Parse(MajorMinor[0].Trim()) * 100 + int.Parse(MajorMinor[1].Trim()));
 				} catch (FormatException) {
-	            	Log.WriteError(2097152ul, "Utilities::OSXMajorMinorVersion {0}: Bad Format", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
+	            	Log.WriteError((uint)PrxLog.Msk.INITIALIZATION, "Utilities::OSXMajorMinorVersion {0}: Bad Format", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
 					return OSXSnowLeopard;
 				} catch (OverflowException) {
-	            	Log.WriteError(2097152ul, "Utilities::OSXMajorMinorVersion {0}: Overflow", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
+	            	Log.WriteError((uint)PrxLog.Msk.INITIALIZATION, "Utilities::OSXMajorMinorVersion {0}: Overflow", Foundation.NSProcessInfo.ProcessInfo.OperatingSystemVersionString );
 					return OSXSnowLeopard;
 				} 
         	}

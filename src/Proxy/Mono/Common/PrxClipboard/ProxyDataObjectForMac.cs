@@ -434,8 +434,8 @@ namespace Proxy.Mono.Common.PrxClipboard {
                 }
                 else {
                     Log.WriteInfo(Debug.Log.Levels.CLIPBOARD, "CollectFilesImpl: {0} is a file, {1} bytes, index={2}", Name, FileInfo.Length, Index);
-                    var high = (uint) ((FileInfo.Length & 0xFFFFFFFF));
-                    var low = (high != 0) ? unchecked((int) ((uint) (FileInfo.Length & 0xFFFFFFFF))) : -1;
+                    var sizeLow = (uint) (FileInfo.Length & 0xFFFFFFFF);
+                    var recordedSize = (sizeLow != 0) ? unchecked((int) ((uint) (FileInfo.Length & 0xFFFFFFFF))) : -1;
                     var fdname = PathAccumulator;
                     if (fdname.Length > 0)
                         fdname += "\\";
@@ -452,7 +452,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                     };
                     FileDescriptors.Add(FileDescriptor);
                     var fmtetc = new FormatEtc((ushort) RegisterClipboardFormatW.FileContents, "FileContents", Index, true, Tymed.TYMED_HGLOBAL, 1) {
-                        size_ = unchecked((uint) low)
+                        size_ = unchecked((uint) recordedSize)
                     };
                     DelayRenderData(fmtetc);
                     // Caches the local path in UTF-16, not the file's bytes. BeginEnumData later
@@ -762,7 +762,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                 // Only one file stream can be open at a time. EndEnumData must close it before
                 // another BeginEnumData succeeds.
                 if (fileStream_ != null) // Better to be restrictive
-                    return unchecked((int) 0x80004005); // E_FAIL - client must call EndEnumData first
+                    return HRESULT.E_FAIL; // client must call EndEnumData first
 
                 // Data should be a filename - return the size of its contents
                 var Data = RetrieveData(fmtetc);
@@ -786,7 +786,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                         return ex.HResult;
                     }
                 }
-                return unchecked((int) 0x80004005); // E_FAIL
+                return HRESULT.E_FAIL;
             }
             else 
                 throw new NotSupportedException();
