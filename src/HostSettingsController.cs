@@ -346,7 +346,7 @@ namespace Pha_Mac
 			txtWorkstationID.Enabled = bRoot;
 
 			// Popup
-			if (Utilities.OSXMajorMinorVersion >= 1008)
+			if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion)
 			{
 				// Popup notifications supported
 				btnEnablePopupNotifications.Activated += delegate
@@ -410,8 +410,8 @@ namespace Pha_Mac
 			// Load from configuration
 			segTags.Action = new ObjCRuntime.Selector("segTagsAction:");
 			// Sets the initial enabled state of the toolbar segments before any row is selected.
-			GatewayTableSelectionChanged(TableViewDelegate.TableType.Gateways);
-			GatewayTableSelectionChanged(TableViewDelegate.TableType.Tags);
+			TableSelectionChanged(TableViewDelegate.TableType.Gateways);
+			TableSelectionChanged(TableViewDelegate.TableType.Tags);
 
 			// Subscribe for settings changing events that may occur at any time
 			settings.SettingsChangedOccasionally += OnSettingsChanged;
@@ -464,7 +464,7 @@ namespace Pha_Mac
 			}
 			if (ID == -9999 || ID == (int)SettingsEvents.seHostNotifications)
 			{
-				if (Utilities.OSXMajorMinorVersion >= 1008)
+				if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion)
 				{
 					// Popup notifications supported
 					btnEnablePopupNotifications.State = ((settings.HostNotifications & (int)HostNotifications.EnablePopups) != 0)
@@ -535,7 +535,7 @@ namespace Pha_Mac
 			// Station name
 			settings.StationName = txtStationName.StringValue.Trim();
 			// Popup notifications
-			if (Utilities.OSXMajorMinorVersion >= 1008)
+			if (Utilities.OSXMajorMinorVersion >= Utilities.OSXMountainLion)
 			{
 				// Popup notifications supported
 				if (btnEnablePopupNotifications.State == NSCellStateValue.On)
@@ -716,10 +716,10 @@ namespace Pha_Mac
 		}
 
 		/// <summary>
-		/// Called when any Gateway changed.
+		/// Called when the selection in the gateways or the tags table changes.
 		/// </summary>
 		/// <param name="CurrentTableType">Current table type (Tags, Gateways etc.).</param>
-		private void GatewayTableSelectionChanged(TableViewDelegate.TableType CurrentTableType)
+		private void TableSelectionChanged(TableViewDelegate.TableType CurrentTableType)
 		{
 			if (CurrentTableType == TableViewDelegate.TableType.Gateways)
 			{
@@ -1352,7 +1352,7 @@ namespace Pha_Mac
 			var result = await alert.BeginSheetAsync(window);
 			alert = null;
 			// 1000 is NSAlertFirstButtonReturn, so true means the first button was pressed.
-			return (int)result == 1000; // first button
+			return result == 1000; // first button
 		}
 
 		/// <summary>
@@ -1395,7 +1395,7 @@ namespace Pha_Mac
 
 			public override void SelectionDidChange(Foundation.NSNotification notification)
 			{
-				Controller.GatewayTableSelectionChanged(CurrentTableType);
+				Controller.TableSelectionChanged(CurrentTableType);
 			}
 		}
 		#endregion
@@ -1447,13 +1447,12 @@ namespace Pha_Mac
 					return (NSString)"";
 				}
 
-				NSString identifier = (NSString)tableColumn.Identifier.ToString();
 				try
 				{
 					var key = keys[row];
 					var val = settings.ExtensionTagsAsDictionary[key];
 
-					switch ((string)identifier)
+					switch (tableColumn.Identifier)
 					{
 						case "NAME":
 							return (NSString)key;
@@ -1501,10 +1500,9 @@ namespace Pha_Mac
 					return null;
 				}
 
-				var identifier = (NSString)tableColumn.Identifier.ToString();
 				GatewayConfig config = settings.GatewayConfigs[(int)row];
 
-				switch ((string)identifier)
+				switch (tableColumn.Identifier)
 				{
 					case "STATION_SPEC":
 						return (NSString)config.StationSpecifier;
@@ -1516,7 +1514,7 @@ namespace Pha_Mac
 					case "LAST_STATUS":
 						// Statuses 0 and 1 are both displayed as success codes. Any other value is
 						// printed as an 8-digit hex error.
-						if (config.LastStatus == 0 || config.LastStatus == 1)
+						if (config.LastStatus == (int)ConnectionStatus.ptStsOk || config.LastStatus == (int)ConnectionStatus.ptStsPending)
 						{
 							return (NSString)"0x0";
 						}
@@ -1527,7 +1525,7 @@ namespace Pha_Mac
 					case "LAST_STATUS_MSG":
 						switch (config.LastStatus)
 						{
-							case 0:
+							case (int)ConnectionStatus.ptStsOk:
 								return (NSString)"Ok";
 							case (int)ConnectionStatus.ptStsPending:
 								return (NSString)"Connection attempt is pending";
@@ -1535,14 +1533,13 @@ namespace Pha_Mac
 								return (NSString)HRESULT.GetProxyErrorString(config.LastStatus);
 						}
 					case "GWS_NAME":
-						NSString gwsName = (NSString)config.Name;
-						return gwsName;
+						return (NSString)config.Name;
 					// Green means status 0 with an active connection, yellow means status 0
 					// without one, and any nonzero status is red.
 					case "STATUS_ICON":
 						switch (config.LastStatus)
 						{
-							case 0:
+							case (int)ConnectionStatus.ptStsOk:
 								if (config.IsConnectionActive)
 								{
 									return greenStatusImg;
