@@ -160,8 +160,8 @@ namespace Pha_Mac
                     Log.WriteException ((uint) PrxLog.Msk.MODULE_STATE, e);
 
                     var alert = new NSAlert() {
-                        MessageText = string.Format("The Host was unable to initialize correctly due to a fatal error. The software will exit when OK is clicked, and Host will not be available.\r\n" +
-                                                    "Additional details are below, and should be reported to technical support:", ""),
+                        MessageText = "The Host was unable to initialize correctly due to a fatal error. The software will exit when OK is clicked, and Host will not be available.\r\n" +
+                                      "Additional details are below, and should be reported to technical support:",
                         InformativeText = e.Message,
                         AlertStyle = NSAlertStyle.Critical
                     };
@@ -673,7 +673,7 @@ namespace Pha_Mac
                 }
                 else
                 {
-                    throw new FailedLoadSettingsException(String.Format("Failed to load settings from the URL. Server presented invalid certificate which User didn't accept."));
+                    throw new FailedLoadSettingsException("Failed to load settings from the URL. Server presented invalid certificate which User didn't accept.");
                 }
             }
             finally
@@ -894,12 +894,12 @@ namespace Pha_Mac
 			{
 				CommandLine progargs = new CommandLine (args);
 				state.FromCommandLine = true;
-				state.RegisterURL = (progargs ["registerURL"] != null) ? true : false;
+				state.RegisterURL = progargs ["registerURL"] != null;
 
 				if (state.RegisterURL)
 					return 0;
 
-				state.DebugMode = (progargs["debug"] != null) ? true : false;
+				state.DebugMode = progargs["debug"] != null;
                 state.DebugValue = progargs["debug"];
 
                 int pid = 0;

@@ -102,7 +102,7 @@ namespace Pha_Mac {
 			}
 
 			string downloadDir = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.MyDocuments), "Downloads");
-            _ = Directory.CreateDirectory (downloadDir);
+            Directory.CreateDirectory (downloadDir);
 			this.downloadFile = GetDownloadFilePath (downloadDir, blobFile);
 			if (this.downloadFile == null) {
 				this.ReportError ("Download failed. Error: Can't create download file");
@@ -228,7 +228,7 @@ namespace Pha_Mac {
 				}
 			}
 
-			return (null);
+			return null;
 		}
 	}
 }

@@ -103,13 +103,13 @@ namespace Pha_Mac {
 
 		private void OnWillClose (object sender, EventArgs e)
 		{
-            _ = ButtonPress.Set ();
+            ButtonPress.Set ();
 		}
 
 		private void Terminate (int answer)
 		{
 			this.Answer = answer;
-            _ = ButtonPress.Set ();
+            ButtonPress.Set ();
 			this.Window.Close ();
 		}
 

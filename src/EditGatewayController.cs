@@ -45,10 +45,8 @@ namespace Pha_Mac {
         public EditGatewayController(int port, string protocol, string stationSpecifier, bool readOnly) : base ("EditGateway") {
             this.ReadOnly = readOnly;
             this.OriginalPort = this.Port = port;
-            string newProtocol = (protocol != null) ? protocol : "";
-            this.OriginalProtocol = this.Protocol = newProtocol;
-            string newStation = (stationSpecifier != null) ? stationSpecifier : "";
-            this.OriginalStationSpecifier = this.StationSpecifier = newStation;
+            this.OriginalProtocol = this.Protocol = (protocol != null) ? protocol : "";
+            this.OriginalStationSpecifier = this.StationSpecifier = (stationSpecifier != null) ? stationSpecifier : "";
             
             this.IsChanged = false;
             this.IsCanceled = false;
@@ -157,7 +155,7 @@ namespace Pha_Mac {
                               this.OriginalProtocol != this.Protocol ||
                               this.OriginalStationSpecifier != this.StationSpecifier;
             if (this.IsChanged && (isNewValue || this.IsCanceled)) {
-                bool connectionOK = await TestGateway();
+                await TestGateway();
             }
             else {
                 this.Window.SheetParent.EndSheet(this.Window);
