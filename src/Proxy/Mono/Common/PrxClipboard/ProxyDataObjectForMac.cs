@@ -435,7 +435,7 @@ namespace Proxy.Mono.Common.PrxClipboard {
                 else {
                     Log.WriteInfo(Debug.Log.Levels.CLIPBOARD, "CollectFilesImpl: {0} is a file, {1} bytes, index={2}", Name, FileInfo.Length, Index);
                     var sizeLow = (uint) (FileInfo.Length & 0xFFFFFFFF);
-                    var recordedSize = (sizeLow != 0) ? unchecked((int) ((uint) (FileInfo.Length & 0xFFFFFFFF))) : -1;
+                    var recordedSize = (sizeLow != 0) ? unchecked((int) sizeLow) : -1;
                     var fdname = PathAccumulator;
                     if (fdname.Length > 0)
                         fdname += "\\";
